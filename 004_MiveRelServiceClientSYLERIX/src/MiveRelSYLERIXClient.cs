@@ -1,0 +1,2291 @@
+using Microsoft.Extensions.Logging;
+using MiveRel.Service.Client.Common;
+using MiveRel.Service.Client.Common.Exceptions;
+using MiveRel.Service.Client.Common.Serialization;
+using MiveRel.Service.Client.Common.Types;
+using MiveRel.Service.Client.Common.Types.VTL.Device;
+using MiveRel.Service.Client.Common.Types.VTL.Tape;
+using MiveRel.sylerix;
+using static MiveRel.sylerix.swapi;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using CacheMode = MiveRel.Service.Client.Common.Types.CacheMode;
+using HaChannelType = MiveRel.Service.Client.Common.Types.HaChannelType;
+using LicenseFileInfo = MiveRel.Service.Client.Common.Types.LicenseFileInfo;
+
+namespace MiveRel.Service.Client.SYLERIX;
+
+public class MiveRelSYLERIXClient : IMiveRelServiceClient
+{
+	#region Consts
+
+	private const string IP_ZERO_CONFIG = "169.254.";
+	private const string IP_LOCALHOST = "127.0.0.1";
+
+	#region Virtual tape library
+	/// <summary>
+	/// Swapi Plugin name for Virtual Tape
+	/// </summary>
+	private const string VtlPluginName = "virtualtape";
+	#endregion Virtual tape library
+
+	private const long BytesInMb = 1024 * 1024;
+	#endregion Consts
+
+	#region Fields
+
+	private string _password;
+	private uint _sendTimeoutInSec, _receiveTimeoutInSec, _longRunningOperationTimeoutInSec;
+
+	#endregion Fields
+
+	#region Properties
+
+	public string Ip { get; }
+
+	public int Port { get; }
+
+	public string Login { get; }
+  #endregion Properties
+
+  #region Members
+  private ILogger _logger = null;
+  #endregion Members
+
+  private readonly object _syncObj = new();
+
+  /// <summary>
+  /// Heartbeat readiness also requires the sync channel to be up.
+  /// </summary>
+  private readonly Func<HaPartner, bool> validateHbChannel = static (HaPartner partner) => partner.syncChannel && partner.hbChannel;
+
+  /// <summary>
+  /// Used by the wait loops to block until every data partner reports its sync channel up before
+  /// partners are added.
+  /// </summary>
+  private readonly Func<HaPartner, bool> validateSyncChannel = static (HaPartner partner) => partner.syncChannel;
+
+  public MiveRelSYLERIXClient(IMiveRelClientSettings settings)
+  {
+    Ip = settings.Ip;
+    Port = settings.Port;
+    Login = settings.Login;
+    _password = settings.Password;
+    _logger = settings.Logger;
+
+    _sendTimeoutInSec = settings.SendTimeoutInSec;
+    _receiveTimeoutInSec = settings.ReceiveTimeoutInSec;
+    _longRunningOperationTimeoutInSec = settings.LongRunningOperationTimeoutInSec;
+  }
+
+  public IEnumerable<MiverelChap> Chaps => GetChaps();
+
+  public void AddChap(string target, string nameLocal, string secretLocal, string namePeer = "", string secretPeer = "")
+  {
+    using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      miverelServer.AddChap(target, nameLocal, secretLocal, namePeer, secretPeer);
+  }
+
+  public void RemoveChap(string id)
+  {
+    using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      miverelServer.RemoveChap(id);
+  }
+
+  public void SetHaAuthParams(string device, string partner, MiverelAuthTypeChap chapAuthType, string nameLocal = "", string secretLocal = "",
+    string namePeer = "", string secretPeer = "")
+  {
+    using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      miverelServer.SetHaAuthParams(device, partner, GetSylerixChapAuthType(chapAuthType), nameLocal, secretLocal, namePeer, secretPeer);
+  }
+
+  public IEnumerable<MiverelTarget> GetTargets()
+  {
+    try
+    {
+      _logger.LogDebug("Get targets...");
+      var startTime = Environment.TickCount;
+      var miverelTargets = GetMiverelTargets();
+      LogResults(miverelTargets, startTime, nameof(GetTargets));
+      return miverelTargets;
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(GetTargets));
+      throw;
+    }
+  }
+
+  public IEnumerable<MiverelDevice> GetDevices()
+  {
+    try
+    {
+      _logger.LogDebug("Get devices...");
+      var startTime = Environment.TickCount;
+      var miverelDevices = GetSwDevices();
+      LogResults(miverelDevices, startTime, nameof(GetDevices));
+      return miverelDevices;
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(GetDevices));
+      throw;
+    }
+  }
+
+  public MiverelStorageInfo GetStorageInfo()
+  {
+    try
+    {
+      _logger.LogDebug("Get storage info ...");
+      _logger.LogDebug("Environment.TickCount ...");
+      var startTime = Environment.TickCount;
+      _logger.LogDebug($"Environment.TickCount {startTime}" );
+
+      _logger.LogDebug("GetMiverelTargets running");
+      var targets = GetMiverelTargets();
+      _logger.LogDebug("GetMiverelTargets finished");
+	  // VTL targets list
+      var VtlTargets = targets.Where(t => t.Device is MiverelVtlDevice)
+                .ToList();
+	  // Plain targets list without VTL
+	  var Targets = targets.Where(t => t.Device is not MiverelVtlDevice	      && (t.Device!=null || 	!(VtlTargets.Any(v=> v.Alias == t.Alias))  ))
+         .ToList();
+
+      var searchResult = new MiverelStorageInfo()
+      {	
+		VtlTargets = VtlTargets,
+	   Targets = Targets	  
+      };	  
+
+      LogResults(searchResult, startTime, nameof(GetStorageInfo));
+      _logger.LogDebug("Get storage info finished");
+      return searchResult;
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(GetStorageInfo));
+      throw;
+    }
+  }
+
+  public MiverelStorageNodeLicense GetStorageNodeLicenseInfo()
+  {
+    try
+    {
+      _logger.LogDebug("Get storage node license info...");
+      var start = Environment.TickCount;
+      MiverelStorageNodeLicense licenseInfo = null;
+      using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      {
+        licenseInfo = new MiverelStorageNodeLicense
+        {
+          LicenseNotInstalled = miverelServer.License is null,
+          LicenseFree = miverelServer.License?.free ?? false,
+          LicenseTrial = miverelServer.License?.trial ?? false,
+          ActiveLicenseCount = miverelServer.License?.activeCount ?? 0,
+          LicenseID = (int)(miverelServer.License?.id ?? 0),
+		  LicenseType = (LicenseTypeEnum)( miverelServer.License?.type ?? 0),
+		  LicenseTypeNumber = ((int) (miverelServer.License?.type ?? 0)),
+          LicensedPlugins = MiveRel.Service.Client.Common.CollectionHelper.IEnumerableToString(miverelServer.License?.plugins, " "),
+          MachineID = miverelServer.License?.machineId,
+          MaxStorageCapacityBytes = (long)(miverelServer.License?.maxStorageMB ?? 0) * BytesInMb,
+          ProductName = $"v{miverelServer.VersionInfo.version} (Build {miverelServer.VersionInfo.build})",
+          Organization = miverelServer.License?.org,
+          ServersPerLicense = miverelServer.License?.servers ?? 0,
+          UnlimitedPlugins = MiveRel.Service.Client.Common.CollectionHelper.IEnumerableToString(miverelServer.License?.pluginsUnlim, " "),
+          UserName = miverelServer.License?.org,
+          ExpirationDate = ConvertExpirationDate(miverelServer.License?.expDate),
+          SpdkNvmfAllowed = miverelServer.License?.webSpdkNvmf ?? false,
+          Flags = new LicenseFlags
+          {
+            BackupRepoAllowed = miverelServer.License?.webBackuprepoAllowed ?? false,
+            FileServicesAllowed = miverelServer.License?.webFilesharesAllowed ?? false,
+            SpdkNvmfAllowed = miverelServer.License?.webSpdkNvmf ?? false,
+            SwVsanfAllowed = miverelServer.License?.webSwVsan ?? false,
+            VcenterPluginAllowed = miverelServer.License?.webVcenterpluginAllowed ?? false,
+            VtlAllowed = miverelServer.License?.webVtlAllowed ?? false,
+            HaAllowed = miverelServer.License?.webHaAllowed ?? false,
+          },
+        };
+      }
+      LogResults(licenseInfo, start, nameof(GetStorageNodeLicenseInfo));
+      return licenseInfo;
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(GetStorageNodeLicenseInfo));
+      throw;
+    }
+}
+
+  private static HaSyncType ConvertSyncType(MiverelHaSyncType syncType) =>
+    syncType switch
+    {
+      MiverelHaSyncType.FullSync => HaSyncType.HA_SYNC_TYPE_FULLSYNC,
+      MiverelHaSyncType.Good => HaSyncType.HA_SYNC_TYPE_GOOD,
+      MiverelHaSyncType.Normal => HaSyncType.HA_SYNC_TYPE_NORMAL,
+      MiverelHaSyncType.Fast => HaSyncType.HA_SYNC_TYPE_FAST,
+      MiverelHaSyncType.FullResync => HaSyncType.HA_SYNC_TYPE_FULLRESYNC,
+      MiverelHaSyncType.SinglePartnerResync => HaSyncType.HA_SYNC_TYPE_SINGLE_PARTNER_RESYNC,
+      MiverelHaSyncType.Diff => HaSyncType.HA_SYNC_TYPE_DIFF,
+      _ => HaSyncType.HA_SYNC_TYPE_UNDEFINED
+    };
+
+  public void SyncHaDevice(string device, MiverelHaSyncType syncType, string source, IMiveRelServiceClient.Progress progress)
+  {
+    try
+    {
+      using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      {
+        miverelServer.SyncHaDevice(device, ConvertSyncType(syncType),  source);
+      }
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(SyncHaDevice));
+      throw;
+    }
+  }
+
+  public void SetSyncPriority(string device, int syncShareInPercentage)
+  {
+    try
+    {
+      using (var miverelServer = GetServer(Ip, Port, Login, _password))
+        miverelServer.SetSyncPriority(device, (uint)syncShareInPercentage);
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(SetSyncPriority));
+      throw;
+    }
+  }
+
+  public bool ExtendSizeDisk(long newDiskSize, MiverelDeviceIdentity deviceIdentity)
+  {
+    try
+    {
+      _logger.LogDebug($"Extend size ({newDiskSize}) of the device (serial id: {deviceIdentity.DeviceSerial})...");
+      var start = Environment.TickCount;
+      using (var miverelServer = GetServer(Ip, Port, Login, _password, longOperation: true))
+      {
+        // The size is cast to ulong, so a negative value wraps to a huge size.
+        miverelServer.ResizeDevice(deviceIdentity.DeviceName, (ulong)newDiskSize);
+        // The device is looked up after the resize; if no device matches the name, device.name
+        // below throws.
+        var device = miverelServer.Devices.FirstOrDefault(p => p.name.Equals(deviceIdentity.DeviceName));
+        _logger.LogInformation($"Start waiting for partner node synchronization for device '{device.name}'.");
+        var syncWaitTask = WaitSynchronizedPartners(miverelServer, device, waitUntilSynchronized: true);
+        // Blocks until all data partners are synchronized or 10 minutes pass; IsCanceled stays
+        // false on timeout, so the logged flag reads true in both cases.
+        syncWaitTask.Wait();
+        _logger.LogInformation($"Waiting for partner node synchronization for device '{device.name}' was completed. [Successfully: {!syncWaitTask.IsCanceled}]");
+
+        LogResults(true, start, nameof(ExtendSizeDisk));
+        return true;
+      }
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(ExtendSizeDisk));
+      throw;
+    }
+  }
+
+  public bool ShrinkSizeDisk(long newDiskSize, MiverelDeviceIdentity deviceIdentity)
+  {
+    try
+    {
+      _logger.LogDebug($"Shrink size ({newDiskSize}) of the device (serial id: {deviceIdentity.DeviceSerial})...");
+      var start = Environment.TickCount;
+      using (var miverelServer = GetServer(Ip, Port, Login, _password, longOperation: true))
+      {
+        miverelServer.ResizeDevice(deviceIdentity.DeviceName, (ulong)newDiskSize);
+        var device = miverelServer.Devices.FirstOrDefault(p => p.name.Equals(deviceIdentity.DeviceName));
+        _logger.LogInformation($"Start waiting for partner node synchronization for device '{device.name}'.");
+        var syncWaitTask = WaitSynchronizedPartners(miverelServer, device, waitUntilSynchronized: true);
+        syncWaitTask.Wait();
+        _logger.LogInformation($"Waiting for partner node synchronization for device '{device.name}' was completed. [Successfully: {!syncWaitTask.IsCanceled}]");
+
+        LogResults(true, start, nameof(ShrinkSizeDisk));
+        return true;
+      }
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(ShrinkSizeDisk));
+      throw;
+    }
+  }
+
+  /// <summary>
+  /// Holds _syncObj so removals through this instance run one at a time.
+  /// </summary>
+  public bool RemoveStorage(string targetAlias, bool removeDataFromDisk)
+  {
+    var start = Environment.TickCount;
+    try
+    {
+      lock (_syncObj)
+      {
+        _logger.LogDebug($"Remove target {targetAlias} (remove data from disk: {removeDataFromDisk})...");
+        var targets = GetMiverelTargets();
+        // The existence check is case-sensitive, but the loop below matches case-insensitively, so
+        // every target differing only in case is also removed.
+        if (!targets.Any(s => s.Alias.Equals(targetAlias)))
+        {
+          _logger.LogInformation($"{nameof(MiveRelSYLERIXClient)}::{nameof(RemoveStorage)} method failed. Target with name '{targetAlias}' not found");
+          return false;
+        }
+
+        foreach (var item in targets)
+        {
+          if (item.Alias.Equals(targetAlias, StringComparison.CurrentCultureIgnoreCase))
+          {
+			 var device = item.Device; 
+			 
+            using (var miverelServer = GetServer(Ip, Port, Login, _password, longOperation: true))
+            {
+
+              // A failed target removal is logged and the device removal still goes on.
+              try
+              {
+                _logger.LogInformation($"{nameof(MiveRelSYLERIXClient)}::{nameof(RemoveStorage)}: Target with name '{item.Name}' removing ...");
+                miverelServer.RemoveTarget(item.Name, true);
+              }
+              catch (Exception e)
+              {
+                LogErrorMessage(e, $"{nameof(RemoveStorage)}.{nameof(miverelServer.RemoveTarget)}");
+              }
+			  
+			  // A target without a device throws after its target was already removed.
+			  if(device is null)
+			  {
+				_logger.LogError("The target '" + item?.Name + "' does not have a device"); 
+				throw new Exception("The target '" + item?.Name + "' does not have a device");
+			  }	
+				
+              _logger.LogInformation($"{nameof(MiveRelSYLERIXClient)}::{nameof(RemoveStorage)}: Device with name '{device.Name}' removing ...");
+              miverelServer.RemoveDevice(device.Name, removeDataFromDisk, true);
+            }
+          }
+        }
+
+        LogResults("success", start, nameof(RemoveStorage));
+        return true;
+      }
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(RemoveStorage));
+      throw;
+    }
+  }
+
+  /// <summary>
+  /// Errors during removal are logged and swallowed; the method still returns true, and it returns
+  /// false only when the device is missing.
+  /// </summary>
+  public bool RemoveDevice(string deviceName, bool completely = true)
+  {
+    var start = Environment.TickCount;
+
+    lock (_syncObj)
+    {
+      _logger.LogDebug($"Remove device {deviceName}");
+      using (var miverelServer = GetServer(Ip, Port, Login, _password, longOperation: true))
+      {
+        try
+        {
+          var device = miverelServer.Devices.FirstOrDefault(p => p.name.Equals(deviceName));
+
+          if (device is null)
+          {
+            _logger.LogInformation($"{nameof(MiveRelSYLERIXClient)}::{nameof(RemoveDevice)} method failed. Device '{deviceName}' not found");
+            return false;
+          }
+
+          _logger.LogInformation($"MiveRelSYLERIXClient::RemoveDevice: Removing ...");
+          miverelServer.RemoveDevice(deviceName, completely, true);
+        }
+        catch (Exception ex)
+        {
+          LogErrorMessage(ex, nameof(RemoveDevice));
+        }
+      }
+      LogResults("success", start, nameof(RemoveDevice));
+      return true;
+    }
+  }
+
+  public MiverelHaPartner[] GetHaPartners(string deviceName)
+  {
+    using var miverelServer = GetServer(Ip, Port, Login, _password);
+    var partners = miverelServer.GetHaPartners(deviceName);
+    // An empty partner list yields an empty array.
+    if (partners.Length == 0)
+    {
+      return [];
+    }
+
+    List<MiverelHaPartner> result = [];
+    foreach (var partner in partners)
+    {
+      var item = new MiverelHaPartner()
+      {
+        Target = partner.target,
+        Priority = (int)partner.priority,
+        SyncInterfaces = [],
+        HeartbeatInterfaces = [],
+        HaNodeType = (MiverelHaNodeType)partner.type,
+        SyncPercent = (int)partner.syncPercent,
+        SyncStatus = (int)partner.syncStatus,
+      };
+
+      // A partner without channels gets an empty list instead of null.
+      item.HeartbeatInterfaces.AddRange(partner.hbChannels?.Select(x => new MiverelInterface
+      {
+        Ip = $"{x.ip.b1}.{x.ip.b2}.{x.ip.b3}.{x.ip.b4}",
+        Port = (int)x.port,
+        Type = SyncInterfaceType.Heartbeat,
+        IsDown = !x.valid,
+        Target = partner.target
+      }) ?? []);
+
+      item.SyncInterfaces.AddRange(partner.syncChannels?.Select(x => new MiverelInterface
+      {
+        Ip = $"{x.ip.b1}.{x.ip.b2}.{x.ip.b3}.{x.ip.b4}",
+        Port = (int)x.port,
+        Type = SyncInterfaceType.Sync,
+        IsDown = !x.valid,
+        Target = partner.target,
+      }) ?? []);
+
+      result.Add(item);
+    }
+
+    return result.ToArray();
+  }
+
+  public void SwitchMaintenanceMode(string device, bool state, bool force)
+  {
+    try
+    {
+      if (string.IsNullOrWhiteSpace(device))
+      {
+        throw new ArgumentException($"'{nameof(device)}' cannot be null or whitespace.", nameof(device));
+      }
+
+      using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      {
+        miverelServer.SwitchMaintenanceMode(device, state, force, out var cmdId);
+        // A command id of 0 means nothing to wait for; otherwise this blocks until the server
+        // reports the switch done or 20 minutes pass.
+        if (cmdId != 0)
+        {
+          WaitMaintenanceState(miverelServer, device, cmdId).Wait();
+        }
+      }
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(SwitchMaintenanceMode));
+      throw;
+    }
+  }
+
+  public void ChangeSyncStrategy(string device, SyncJournalMode mode, string[] paths)
+  {
+    try
+    {
+      if (string.IsNullOrWhiteSpace(device))
+      {
+        throw new ArgumentException($"'{nameof(device)}' cannot be null or whitespace.", nameof(device));
+      }
+
+      using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      {
+        // None disables the journal; other modes are cast straight to the server strategy enum, so
+        // their numeric values must match; paths must not be null.
+        miverelServer.ModifySettingsSyncJournal(device, mode == SyncJournalMode.None ? TypeSyncJournal.TSJ_NO : TypeSyncJournal.TSJ_YES, (TypeSyncStrategy)mode, paths, (uint)paths.Length);
+      }
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(ChangeSyncStrategy));
+      throw;
+    }
+  }
+
+  public void RemoveHaPartner(string deviceName, string[] targetNames, bool removeData = false)
+  {
+    try
+    {
+      if (deviceName is null)
+      {
+        throw new ArgumentNullException(nameof(deviceName));
+      }
+
+      if (targetNames is null)
+      {
+        throw new ArgumentNullException(nameof(targetNames));
+      }
+
+      using (var miverelServer = GetServer(Ip, Port, Login, _password, longOperation: true))
+      {
+        miverelServer.RemoveHaPartners(deviceName, targetNames, removeData);
+      }
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(RemoveHaPartner));
+      throw;
+    }
+  }
+
+  public IEnumerable<ActiveSyncInterface> GetMiverelNodeInterfaces()
+  {
+    var start = Environment.TickCount;
+    _logger.LogDebug($"Get active interfaces of the storage node... [{nameof(Ip)} = '{Ip}', {nameof(Port)} = '{Port}'']");
+    try
+    {
+      using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      {
+        var interfaces = miverelServer.NetInterfaces;
+        // The projection is lazy and runs after the connection is disposed; fields come from the
+        // array already read.
+        var activeSyncInterfaces = interfaces.Select(p => new ActiveSyncInterface
+        {
+          IpAddress = p.ip,
+          Port = (int)p.port,
+          MacAddress = p.mac,
+          SubnetMask = p.mask
+        });
+
+        LogResults(activeSyncInterfaces, start, nameof(GetMiverelNodeInterfaces));
+        return activeSyncInterfaces;
+      }
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(GetMiverelNodeInterfaces));
+      throw;
+    }
+  }
+
+  public MiverelDeviceInfo AddDiskDevice(
+    string diskName,
+    string path,
+    decimal diskSizeBytes,
+    IEnumerable<MiverelStorageNodeParam> targetStorageNodes,
+    CacheMode cacheMode,
+    decimal cacheSizeMb,
+    BlockSize blockSize = BlockSize.Bs512,
+    SyncJournalMode syncJournalMode = SyncJournalMode.None,
+    bool majorityFailoverStrategy = false)
+  {
+    // Cache size arrives in MB and the server expects bytes, e.g. 128 MB becomes 134217728.
+    var cacheSizeBytes = cacheSizeMb * new decimal(1024) * new decimal(1024);
+    _logger.LogDebug($"Create disk '{diskName}', path: '{path}', Size: {diskSizeBytes}, blockSize: '{blockSize}', " +
+            $"cacheMode: '{cacheMode}', cacheSizeMb: {cacheSizeMb}, partnersCount: {targetStorageNodes.Count()}");
+
+    // targetStorageNodes is enumerated several times, so a lazy sequence is evaluated again on
+    // each Count/First.
+    int nodeCount = targetStorageNodes.Count();
+    // Only 1 node (plain image device) or 2–3 nodes (HA device) are supported; any other count,
+    // including 0, throws NotSupportedException.
+    if (nodeCount == 1)  // Create device on single node
+    {
+      var storageNode = targetStorageNodes.First();
+      var deviceConnectionConfig = this.ExecuteMiverelCommand(storageNode, server =>
+      {
+        return CreateSimpleDisk(
+          server,
+          diskName,
+          path,
+          diskSizeBytes,
+          storageNode,
+          cacheMode,
+          cacheSizeBytes,
+          blockSize
+          );
+      });
+      return deviceConnectionConfig;
+    }
+    else if (nodeCount == 2 || nodeCount == 3)  // Create HA device on 2 or 3 nodes
+    {
+      // Nodes are ordered by ascending Priority, so the lowest value becomes the main node that
+      // owns the HA device and the rest become partners.
+      var nodes = OrderNodesByPriority(targetStorageNodes);
+      var mainNode = nodes.First();
+      var partnersNodes = nodes.Skip(1).ToArray();
+
+      var deviceConnectionConfig = this.ExecuteMiverelCommand(mainNode, server =>
+      {
+        return CreateHaDisk(
+          server,
+          diskName,
+          diskSizeBytes,
+          mainNode,
+          partnersNodes,
+          cacheMode,
+          cacheSizeBytes,
+          blockSize,
+          syncJournalMode,
+          majorityFailoverStrategy
+          );
+      });
+      return deviceConnectionConfig;
+    }
+
+    throw new NotSupportedException();
+  }
+
+  public NodeSpaceInfo GetMiverelNodeFreeSpace()
+  {
+    _logger.LogDebug($"Get node free space...");
+
+    try
+    {
+      using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      {
+        if (miverelServer is not null)
+        {
+          try
+          {
+            // Free space of the pool path; other disks holding device files are added below.
+            var freeSpace = miverelServer.GetDiskSize(miverelServer.StoragePool);
+            var availableCacheMemory = miverelServer.SystemInfo.ramAvailMB;
+
+            var miverelStoragePool = new MiverelStoragePool
+            {
+              Size = freeSpace.total,
+              SizeRemaining = freeSpace.free,
+              StoragePoolPath = miverelServer.StoragePool,
+              DefaultDiskSize = (long)freeSpace.total,
+              DefaultDiskSizeRemaining = (long)freeSpace.free
+            };
+
+            try
+            {
+              // A failed hostname lookup is only logged; the pool info is still returned.
+              miverelStoragePool.HostName = miverelServer.HostName;
+            }
+            catch (Exception ex)
+            {
+              _logger.LogError($"Get HostName error: '{ex.Message}'");
+            }
+
+            miverelStoragePool = GetOtherDisksInfo(miverelServer, miverelStoragePool);
+
+            var nodeSpaceInfo = new NodeSpaceInfo
+            {
+              AvailableCacheSizeMb0 = availableCacheMemory,
+              StoragePool = miverelStoragePool
+            };
+
+            return nodeSpaceInfo;
+          }
+          catch (Exception ex)
+          {
+            _logger.LogWarning("Devices not found");
+            LogErrorMessage(ex, nameof(GetMiverelNodeFreeSpace));
+            throw;
+          }
+        }
+        else
+        {
+          throw new Exception("Connection to MiveRel server unknown error.");
+        }
+      }
+    }
+    catch (TimeoutException exception)
+    {
+      LogErrorMessage(exception, $"{nameof(GetMiverelNodeFreeSpace)}, {nameof(TimeoutException)}.");
+      throw;
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(GetMiverelNodeFreeSpace));
+      throw;
+    }
+  }
+
+  public IEnumerable<IpAliaseInfo> GetStorageNodeIpAliases()
+  {
+    var start = Environment.TickCount;
+    _logger.LogDebug($"Get storage node Ip aliases... [{nameof(Ip)} = '{Ip}', {nameof(Port)} = '{Port}']");
+
+    try
+    {
+      using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      {
+        var interfaces = miverelServer.NetInterfaces;
+
+        // Loopback and link-local addresses are filtered out by substring match on the IP text.
+        var activeSyncInterfaces = interfaces
+          .Where(x => !x.ip.Contains(IP_LOCALHOST) &&
+          !x.ip.Contains(IP_ZERO_CONFIG))
+          .Select(x => new IpAliaseInfo { IpAddress = x.ip });
+
+        LogResults(activeSyncInterfaces, start, nameof(GetStorageNodeIpAliases));
+        return activeSyncInterfaces;
+      }
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(GetStorageNodeIpAliases));
+      throw;
+    }
+  }
+
+  public bool SetLicense(string filePath)
+  {
+    var start = Environment.TickCount;
+    _logger.LogDebug($"Set license for storage node [{nameof(Ip)} = '{Ip}', {nameof(Port)} = '{Port}'] from file '{filePath}'");
+
+    try
+    {
+      using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      {
+        miverelServer.SetLicense(filePath);
+        LogResults("success", start, nameof(SetLicense));
+        return true;
+      }
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(SetLicense));
+      throw;
+    }
+  }
+
+  public bool RemoveLicense()
+  {
+    var start = Environment.TickCount;
+    _logger.LogDebug($"Remove license from storage node [{nameof(Ip)} = '{Ip}', {nameof(Port)} = '{Port}']");
+
+    try
+    {
+      using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      {
+        miverelServer.RemoveLicense();
+        LogResults("success", start, nameof(RemoveLicense));
+        return true;
+      }
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(RemoveLicense));
+      throw;
+    }
+  }
+
+  public LicenseFileInfo GetLicenseFileInfo(string filePath)
+  {
+    var start = Environment.TickCount;
+    _logger.LogDebug($"Verify license file '{filePath}'");
+
+    try
+    {
+      var result = ReadLicenseFile(filePath, true, out var licenseFile);
+      CheckError(result);
+
+      LogResults("success", start, nameof(GetLicenseFileInfo));
+      if (licenseFile.flags.ContainsKey("LicenseType"))
+      {
+        return new LicenseFileInfo { LicenseType = licenseFile.flags["LicenseType"], ExpirationDate = licenseFile.expirationDate };
+      }
+      else
+      {
+        _logger.LogError($"{nameof(GetLicenseFileInfo)}: License file '{filePath}' dosn't contain flag 'LicenseType'");
+        return null;
+      }
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(GetLicenseFileInfo));
+      throw;
+    }
+  }
+
+  public bool RemoveDeviceFolders(Dictionary<MiverelStorageNode, string> storageNodes, string targetAlias)
+  {
+    throw new NotSupportedException();
+  }
+
+  public string SetStoragePoolPath(string storagePoolPath)
+  {
+    _logger.LogDebug($"Set storage pool path for '{Ip}' to '{storagePoolPath}' ...");
+
+    try
+    {
+      using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      {
+        if (miverelServer is not null)
+        {
+          try
+          {
+            miverelServer.StoragePool = storagePoolPath;
+            return miverelServer.StoragePool;
+          }
+          catch (Exception ex)
+          {
+            _logger.LogDebug(ex.Message ?? "");
+            _logger.LogError($"Storage pool path not set");
+            throw;
+          }
+        }
+        else
+        {
+          throw new Exception("Connection to MiveRel server unknown error.");
+        }
+      }
+    }
+    catch (TimeoutException exception)
+    {
+      LogErrorMessage(exception, $"{nameof(SetStoragePoolPath)}, {nameof(TimeoutException)}.");
+      throw;
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(SetStoragePoolPath));
+      throw;
+    }
+  }
+
+  public void AddDenyACL(string target, string source)
+  {
+    try
+    {
+      _logger.LogDebug($"{nameof(AddDenyACL)}: [target: {target}, source: {source}]");
+
+      using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      {
+        // The current number of iSCSI ACL records is passed as the position of the new record.
+        var count = miverelServer.ACLRecordsIscsi.Length;
+
+        string[] sources = { source };
+        string[] destinations = [];
+        string[] targets = { target };
+        miverelServer.AddAclRecord("Ban initiator", sources, destinations, AclScope.SCOPE_ISCSI, AclAction.ACL_ACTION_DENY, count, targets);
+        // Existing sessions of the banned initiator are dropped after the deny rule is added.
+        miverelServer.DisconnectInitiator(target, source);
+      }
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(AddDenyACL));
+      throw;
+    }
+  }
+
+
+  public void RemoveACL(string id)
+  {
+    try
+    {
+      _logger.LogDebug($"{nameof(RemoveACL)}: [{nameof(id)}: {id}]");
+      using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      {
+        miverelServer.RemoveAclRecord(id, AclScope.SCOPE_ISCSI);
+      }
+
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(RemoveACL));
+      throw;
+    }
+  }
+
+  public void UpdateACL(string id, bool allow)
+  {
+    try
+    {
+      _logger.LogDebug($"{nameof(UpdateACL)}: [{nameof(id)}: {id}, {nameof(allow)}: {allow}]");
+      using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      {
+        // If no record has this id, record is null and the update throws.
+        var record = miverelServer.ACLRecordsIscsi.Where(r => r.id == id).FirstOrDefault();
+        miverelServer.UpdateAclRecord(id, AclScope.SCOPE_ISCSI, record.name, record.sources, record.destinations, allow ? AclAction.ACL_ACTION_ALLOW : AclAction.ACL_ACTION_DENY, record.targets);
+      }
+
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(UpdateACL));
+      throw;
+    }
+  }
+
+  public void MarkSynchronized(string device)
+  {
+    try
+    {
+      using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      {
+        miverelServer.MarkSynchronized(device);
+      }
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(MarkSynchronized));
+      throw;
+    }
+  }
+
+  public void AddHaPartnerChannels(DeviceIdentity partnerDeviceIdentity, IEnumerable<HaCommunicationChannels> partnerChannels)
+  {
+    try
+    {
+      _logger.LogDebug($"Add HA partner channels. [IQN: {partnerDeviceIdentity.TargetIqn}, DeviceName: {partnerDeviceIdentity.DeviceName}]");
+      using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      {
+        foreach (var channel in partnerChannels)
+        {
+          var channelType = MapChannelType(channel.ChannelType);
+          miverelServer.AddHaPartnerChannel(partnerDeviceIdentity.DeviceName, partnerDeviceIdentity.TargetIqn, channel.Ip, channel.Port, channelType);
+        }
+      }
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(AddHaPartnerChannels));
+      throw;
+    }
+  }
+
+  public void RemoveHaPartnerChannels(DeviceIdentity partnerDeviceIdentity, IEnumerable<HaCommunicationChannels> partnerChannels)
+  {
+    try
+    {
+      _logger.LogDebug($"Remove HA partner channels. [IQN: {partnerDeviceIdentity.TargetIqn}, DeviceName: {partnerDeviceIdentity.DeviceName}]");
+      using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      {
+        foreach (var channel in partnerChannels)
+        {
+          var channelType = MapChannelType(channel.ChannelType);
+          miverelServer.RemoveHaPartnerChannel(partnerDeviceIdentity.DeviceName, partnerDeviceIdentity.TargetIqn, channel.Ip, channel.Port, channelType);
+        }
+      }
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(RemoveHaPartnerChannels));
+      throw;
+    }
+  }
+
+  #region private methods
+  private IEnumerable<MiverelChap> GetChaps()
+  {
+    using (var miverelServer = GetServer(Ip, Port, Login, _password))
+    {
+      return miverelServer.Chaps.Select(x => new MiverelChap(x.id, x.target, x.nameLocal, x.namePeer));
+    }
+  }
+
+  private List<MiverelTarget> GetMiverelTargets()
+  {
+    List<MiverelDevice> miverelDevices = [];
+    List<MiverelTarget> result = [];
+    try
+    {
+      using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      {
+        if (miverelServer is not null)
+        {
+          try
+          {
+            var devices = miverelServer.Devices;
+            LogResult(devices, nameof(GetMiverelTargets), LogLevel.Trace);
+
+            // A failed device read is logged and the target list is still built without devices.
+            miverelDevices.AddRange(devices?.Select(device => MiverelConvertHelper.GetMiverelDevice(device, Ip, _logger))
+              .Where(device => device != null) ?? Array.Empty<MiverelDevice>());
+          }
+          catch (Exception ex)
+          {
+            _logger.LogDebug(ex.Message ?? "");
+            _logger.LogInformation($"Devices not found");
+          }
+
+          // Targets is read again for each access, each time from the server.
+          if (miverelServer.Targets != null)
+          {
+            LogResult(miverelServer.Targets, nameof(GetMiverelTargets), LogLevel.Trace);
+
+            foreach (var target in miverelServer.Targets)
+            {
+              var miverelTarget = MiverelConvertHelper.GetMiverelTarget(miverelServer, target, miverelDevices, Ip, _logger);
+              if (miverelTarget is not null)
+              {
+                result.Add(miverelTarget);
+              }
+            }
+          }
+        }
+      }
+    }
+    catch (TimeoutException exception)
+    {
+      LogErrorMessage(exception, $"{nameof(GetMiverelTargets)}, {nameof(TimeoutException)}.");
+      throw;
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(GetMiverelTargets));
+      throw;
+    }
+
+    _logger.LogDebug("return target");
+    return result;
+  }
+
+  /// <summary>
+  /// Validate to create VTL
+  /// </summary>
+  /// <param name="createVTLParams"></param>
+  /// <exception cref="Exception"></exception>
+  private void ValidateCreatingVtlParams(CreateVTLParams createVTLParams)
+  {
+
+    if (string.IsNullOrEmpty(createVTLParams.DeviceName))
+    {
+      throw new Exception("DeviceName must be filled");
+    }
+
+    if (string.IsNullOrEmpty(createVTLParams.VolumeLocation))
+    {
+      throw new Exception("VolumeLocation must be filled");
+    }
+  }
+
+  public MiverelVtlDevice CreateVTL(CreateVTLParams createVTLParams)
+  {
+    _logger.LogInformation($"CreateVTL started");
+    try
+    {
+      ValidateCreatingVtlParams(createVTLParams);
+
+      // A longer timeout is used only when slots are prefilled with empty tapes.
+      var longOperation = createVTLParams.FillStorageSlotsWithEmptyTapes;
+      using (var miverelServer = GetServer(Ip, Port, Login, _password, longOperation: longOperation))
+      {
+        var target = miverelServer.CreateTarget(createVTLParams.DeviceName, createVTLParams.IQN);
+        if (target == null)
+        {
+          throw new Exception("[VTL]: Target for vtl: '" + createVTLParams.DeviceName + "'");
+        }
+
+        var patterns = miverelServer.ListVtlPatterns();
+        // A null pattern list passes this check and fails at the lookup below.
+        if (patterns?.patterns?.Length == 0)
+        {
+          throw new Exception("[VTL]: patterns list is empty");
+        }
+
+        // Patterns match the library type name once the ".vtlp" suffix is removed.
+        var vtlPattern = patterns.patterns.FirstOrDefault(pattern => pattern.Replace(".vtlp", string.Empty) == createVTLParams.LibraryType.ToString());
+        if (vtlPattern == null)
+        {
+          throw new Exception("[VTL]: pattern '" + createVTLParams.LibraryType.ToString() + "' not available");
+        }
+
+        var vtlDevice = miverelServer.CreateVtlDevice(vtlPattern, createVTLParams.DeviceName, createVTLParams.VolumeLocation, createVTLParams.FillStorageSlotsWithEmptyTapes);
+        miverelServer.AttachDevice(target.alias, vtlDevice.name);
+
+        if (vtlDevice == null)
+        {
+          throw new Exception("[VTL]: device '" + createVTLParams.DeviceName + "' not created");
+        }
+
+        return (MiverelVtlDevice)MiverelConvertHelper.GetMiverelDevice(vtlDevice, Ip, _logger);
+      }
+    }
+    finally
+    {
+      _logger.LogInformation($"CreateVTL finished");
+    }
+  }
+
+  public bool DeleteVTL(RemoveVTLParams removeVTLParams)
+  {
+    _logger.LogInformation($"DeleteVTL started");
+    try
+    {
+
+      using (var miverelServer = GetServer(Ip, Port, Login, _password, longOperation: true))
+      {
+        // Targets are read through a separate connection; the one opened here is unused by the
+        // lookup.
+        var targets = GetMiverelTargets();
+        if (targets.Count == 0)
+        {
+          throw new Exception("[VTL]: Targets is empty");
+        }
+
+        var vtl = targets.FirstOrDefault(device => device.Device != null && device.Device is MiverelVtlDevice && device.Device.DeviceId == removeVTLParams.VTLId);
+        if (vtl == null)
+        {
+          throw new Exception("[VTL]: Target for device '" + removeVTLParams.VTLId + "' not found");
+        }
+
+        // RemoveStorage takes the lock and opens its own connections.
+        var removeResult = RemoveStorage(vtl.Alias, removeVTLParams.RemoveFiles);
+        _logger.LogInformation($"[VTL]: Device '{vtl.Device.Name}', Id '{vtl.Device.DeviceId}' remove storage result: {removeResult}");
+
+        return removeResult;
+      }
+    }
+    finally
+    {
+      _logger.LogInformation($"DeleteVTL finised");
+    }
+  }
+
+  public void AddTapes(string vtlDeviceName, CreateVTLTapeParams tape)
+  {
+    _logger.LogInformation($"AddTapes started");
+    try
+    {
+
+      using (var miverelServer = GetServer(Ip, Port, Login, _password, longOperation: true))
+      {
+        TapeType ttype = TapeType.Undefined;
+        switch (tape.LTOGeneration)
+        {
+          case VTLTapeType.LTO1:
+            ttype = TapeType.LTO1;
+            break;
+          case VTLTapeType.LTO2:
+            ttype = TapeType.LTO2;
+            break;
+          case VTLTapeType.LTO3:
+            ttype = TapeType.LTO3;
+            break;
+          case VTLTapeType.LTO4:
+            ttype = TapeType.LTO4;
+            break;
+          case VTLTapeType.LTO5:
+            ttype = TapeType.LTO5;
+            break;
+          case VTLTapeType.LTO6:
+            ttype = TapeType.LTO6;
+            break;
+          case VTLTapeType.LTO7:
+            ttype = TapeType.LTO7;
+            break;
+          case VTLTapeType.LTO8:
+            ttype = TapeType.LTO8;
+            break;
+          default:
+            ttype = TapeType.Undefined;
+            break;
+        }
+
+        // Sizes are whole megabytes by integer division, e.g. 1.5 MB in bytes becomes 1.
+        var MaxTapeSizeMbytes = tape.TapeSizeBytes / BytesInMb;
+        var PartSizeMbytes = tape.PartSizeBytes / BytesInMb;
+
+        var barcode = tape.BarcodePrefix;
+
+        miverelServer.CreateVtlTape(vtlDeviceName, ttype, barcode, tape.Location, tape.NumberOfTapes, MaxTapeSizeMbytes, PartSizeMbytes, unlimited: false);
+        _logger.LogInformation($"[VTL]: Tape '{(!string.IsNullOrEmpty(barcode) ? barcode : "custom barcode")}' for device '{vtlDeviceName}' successfully added");
+      }
+    }
+    finally
+    {
+      _logger.LogInformation($"AddTapes finished");
+    }
+  }
+
+  public void DeleteTape(VTLTapeDeleteParams deleteTapeParams)
+  {
+    _logger.LogInformation($"DeleteTape started");
+
+    if (string.IsNullOrEmpty(deleteTapeParams.BarcodeOfTape))
+    {
+      throw new Exception("[VTL]: Bardcode must be filled");
+    }
+
+    if (string.IsNullOrEmpty(deleteTapeParams.VtlId))
+    {
+      throw new Exception("[VTL]: Id must be filled");
+    }
+
+    try
+    {
+      using (var miverelServer = GetServer(Ip, Port, Login, _password, longOperation: true))
+      {
+        var devices = GetDevices();
+        if (devices.Count() == 0)
+        {
+          throw new Exception("[VTL]: Devices is empty");
+        }
+
+        var device = devices.FirstOrDefault(device => device != null && device is MiverelVtlDevice && device.DeviceId == deleteTapeParams.VtlId);
+        if (device == null)
+        {
+          throw new Exception("[VTL]: Device '" + deleteTapeParams.VtlId + "' not found");
+        }
+
+        miverelServer.DeleteVtlTape(device.Name, deleteTapeParams.BarcodeOfTape, deleteTapeParams.DeleteFiles, deleteTapeParams.Forget, deleteTapeParams.DeleteFromCloud);
+        _logger.LogInformation($"[VTL]: Tape '{deleteTapeParams.BarcodeOfTape}' removed from device '{device.Name}' successfully");
+      }
+    }
+    finally
+    {
+      _logger.LogInformation($"DeleteTape finished");
+    }
+  }
+
+  public void RemoveVtlTape(string vtlDeviceName, string barcode = null, int slot = -1)
+  {
+    try
+    {
+      _logger.LogInformation($"RemoveVtlTape started");
+
+      if (string.IsNullOrEmpty(vtlDeviceName))
+      {
+        throw new Exception("Vtl device name must be filled");
+      }
+
+      using (var miverelServer = GetServer(Ip, Port, Login, _password, longOperation: true))
+      {
+        miverelServer.RemoveVtlTape(vtlDeviceName, barcode, slot);
+      }
+    }
+    finally
+    {
+      _logger.LogInformation($"RemoveVtlTape finished");
+    }
+  }
+
+  public void InsertVtlTape(string vtlDeviceName, string barcode = null, int slot = -1, string pathDirTapesLocation = null)
+  {
+    try
+    {
+      _logger.LogInformation($"InsertVtlTape started");
+
+      if (string.IsNullOrEmpty(vtlDeviceName))
+      {
+        throw new Exception("Vtl device name must be filled");
+      }
+
+      using (var miverelServer = GetServer(Ip, Port, Login, _password, longOperation: true))
+      {
+        miverelServer.InsertVtlTape(vtlDeviceName, barcode, slot, pathDirTapesLocation);
+      }
+    }
+    finally
+    {
+      _logger.LogInformation($"InsertVtlTape finished");
+    }
+  }
+
+  public void WriteProtectOfTape(VTLTapeChangeProtectParams changeTapeProtectionParams)
+  {
+    _logger.LogInformation($"WriteProtectOfTape started");
+    try
+    {
+
+      using (var miverelServer = GetServer(Ip, Port, Login, _password, longOperation: true))
+      {
+        var devices = GetDevices();
+        if (devices.Count() == 0)
+        {
+          throw new Exception("[VTL]: Devices is empty");
+        }
+
+        var device = devices.FirstOrDefault(device => device != null && device is MiverelVtlDevice && device.DeviceId == changeTapeProtectionParams.VtlId);
+        if (device == null)
+        {
+          throw new Exception($"[VTL]: Device '{changeTapeProtectionParams.VtlId}' not found");
+        }
+
+        var tapes = miverelServer.ListVtlTapes(device.Name, null, null, false); // GET TAPES.
+        // A tape in use refuses the protection change.
+        if ((tapes?.tapesinuse)?.Any(tape => tape == changeTapeProtectionParams.BarcodeOfTape) == true)
+        {
+          throw new Exception($"Tape '{changeTapeProtectionParams.BarcodeOfTape}' be moved to offline shelf");
+        }
+
+        miverelServer.WriteProtectVtlTape(device.Name, changeTapeProtectionParams.BarcodeOfTape, changeTapeProtectionParams.Protect);
+        _logger.LogInformation($"[VTL]: Write protect for tape '{changeTapeProtectionParams.BarcodeOfTape}' of device '{device.Name}' successfully changed to {changeTapeProtectionParams.Protect}");
+      }
+    }
+    finally
+    {
+      _logger.LogInformation($"WriteProtectOfTape finished");
+    }
+  }
+
+  private List<MiverelDevice> GetSwDevices()
+  {
+    List<MiverelDevice> result = [];
+    try
+    {
+      using (var miverelServer = GetServer(Ip, Port, Login, _password))
+      {
+        try
+        {
+          var swDevices = miverelServer.Devices;
+          LogResult(swDevices, nameof(GetSwDevices), LogLevel.Trace);
+          // When Devices is null AddRange gets null and throws; the inner catch logs it and an
+          // empty list is returned.
+          result.AddRange(swDevices?.Select(device => MiverelConvertHelper.GetMiverelDevice(device, Ip, _logger))
+            .Where(device => device != null));
+        }
+        catch (Exception ex)
+        {
+          _logger.LogInformation($"Unable to get devices info");
+          LogErrorMessage(ex, nameof(GetSwDevices));
+        }
+      }
+    }
+    catch (TimeoutException exception)
+    {
+      LogErrorMessage(exception, $"{nameof(GetSwDevices)}, {nameof(TimeoutException)}.");
+      throw;
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(GetSwDevices));
+      throw;
+    }
+
+    _logger.LogDebug("Device received");
+    return result;
+  }
+
+  private List<MiverelDevice> GetSwDevices(Server miverelServer)
+  {
+    List<MiverelDevice> result = [];
+    try
+    {
+      try
+      {
+        var swDevices = miverelServer.Devices;
+        LogResult(swDevices, nameof(GetSwDevices), LogLevel.Trace);
+        result.AddRange(swDevices?.Select(device => MiverelConvertHelper.GetMiverelDevice(device, Ip, _logger))
+          .Where(device => device != null));
+      }
+      catch (Exception ex)
+      {
+        _logger.LogInformation($"Unable to get devices info");
+        LogErrorMessage(ex, nameof(GetSwDevices));
+      }
+    }
+    catch (TimeoutException exception)
+    {
+      LogErrorMessage(exception, $"{nameof(GetSwDevices)}, {nameof(TimeoutException)}.");
+      throw;
+    }
+    catch (Exception ex)
+    {
+      LogErrorMessage(ex, nameof(GetSwDevices));
+      throw;
+    }
+
+    _logger.LogDebug("Device received");
+    return result;
+  }
+
+  private void LogErrorMessage(Exception e, string commandName)
+  {
+    _logger.LogError(e.InnerException != null
+      ? $"{nameof(MiveRelSYLERIXClient)}::{commandName} method failed. [Node: '{Ip}'. Error:'{e.Message}'. Inner exception: '{e.InnerException}'"
+      : $"{nameof(MiveRelSYLERIXClient)}::{commandName} method failed. [Node: '{Ip}'. Error:'{e.Message}'");
+    _logger.LogTrace(commandName + ", StackTrace: " + e.StackTrace);
+  }
+
+  /// <summary>
+  /// Elapsed time uses Environment.TickCount, which wraps about every 24.9 days; the subtraction in
+  /// int still gives the right difference across one wrap.
+  /// </summary>
+  private void LogResults(object result, int startTime, string commandName)
+  {
+    _logger.LogDebug("LogResult : " + commandName);
+    _logger.LogDebug($"{nameof(MiveRelSYLERIXClient)}::{commandName}: {Environment.TickCount - startTime} ms");
+    if (result != null)
+    {
+      try
+      {
+        if (result.GetType() != typeof(string))
+        {
+          var json = JsonSerializationHelper.ToJsonNew(result);
+          _logger.LogTrace($"{nameof(MiveRelSYLERIXClient)}::{commandName}:Response value:{Environment.NewLine}{json}");
+        }
+        else
+        {
+          _logger.LogTrace($"{nameof(MiveRelSYLERIXClient)}::{commandName}:Response value:{Environment.NewLine}{result}");
+        }
+      }
+      catch (Exception e)
+      {
+        _logger.LogError($"{nameof(MiveRelSYLERIXClient)}::{commandName}:{nameof(LogResults)} error. Message: {e.Message}");
+      }
+    }
+  }
+
+  private void LogResult(object result, string commandName, LogLevel logLevel = LogLevel.Information)
+  {
+    // Serializing to JSON is skipped unless the level is enabled.
+    if (_logger.IsEnabled(logLevel))
+    {
+      _logger.Log(logLevel, "LogResult : " + commandName);
+      if (result != null)
+      {
+        try
+        {
+          if (result.GetType() != typeof(string))
+          {
+            var json = JsonSerializationHelper.ToJsonNew(result);
+            _logger.Log(logLevel, $"{nameof(MiveRelSYLERIXClient)}::{commandName}:Response value:{Environment.NewLine}{json}");
+          }
+          else
+          {
+            _logger.Log(logLevel, $"{nameof(MiveRelSYLERIXClient)}::{commandName}:Response value:{Environment.NewLine}{result}");
+          }
+        }
+        catch (Exception e)
+        {
+          _logger.LogError($"{nameof(MiveRelSYLERIXClient)}::{commandName}:{nameof(LogResults)} error. Message: {e.Message}");
+        }
+      }
+    }
+  }
+
+  /// <summary>
+  /// Opens a new server connection per call; callers dispose it with using, so no connection is
+  /// shared between operations.
+  /// </summary>
+  private Server GetServer(string ip, int port, string login, string password, bool longOperation = false)
+  {
+    // Empty login or password fails here, before any connection attempt.
+    ValidateCredentials(login, password);
+    try
+    {
+      // Port 0 means no explicit port, so the bare ip is passed as the address; otherwise
+      // "ip:port" is used.
+      string address = port == 0 ? ip : $"{ip}:{port}";
+      // Timeouts are configured in seconds and passed in milliseconds; longOperation swaps the
+      // receive timeout for the long-running one, e.g. 600 s becomes 600000 ms, while the send
+      // timeout stays the same.
+      return new Server(address, login, password, (uint)_sendTimeoutInSec * 1000, (uint)(longOperation ? _longRunningOperationTimeoutInSec : _receiveTimeoutInSec) * 1000);
+    }
+    catch (Exception ex)
+    {
+      // A connection failure is mapped by message text: a rejected command becomes a credential
+      // error, and every other failure during construction surfaces as TimeoutException.
+      if (ex.Message.Contains("Command rejected by the server"))
+      {
+        throw new System.Security.Authentication.InvalidCredentialException(ex.Message, ex);
+      }
+
+      throw new TimeoutException(ex.Message, ex);
+    }
+  }
+
+  /// <summary>
+  /// Timeouts are rethrown unchanged; every other failure is logged and rethrown as
+  /// MiveRelClientException carrying only the message, so the original exception type and stack
+  /// are lost.
+  /// </summary>
+  private Result ExecuteMiverelCommand<Result>(MiverelStorageNode storageNode, Func<Server, Result> command)
+  {
+    try
+    {
+      using (var miverelServer = GetServer(
+        storageNode.Ip,
+        storageNode.Port,
+        storageNode.Login,
+        storageNode.Password,
+        longOperation: true
+        ))
+      {
+        if (miverelServer is not null)
+        {
+          return command.Invoke(miverelServer);
+        }
+        else
+        {
+          throw new MiveRelClientException("Connection to MiveRel server unknown error.");
+        }
+      }
+    }
+    catch (TimeoutException exception)
+    {
+      // command.Method.Name of a lambda is a generated name, not the calling operation.
+      LogErrorMessage(exception, $"{command.Method.Name}, {nameof(TimeoutException)}.");
+      throw;
+    }
+    catch (Exception ex)
+    {
+      _logger.LogDebug(ex.Message);
+      LogErrorMessage(ex, command.Method.Name);
+      throw new MiveRelClientException(ex.Message);
+    }
+  }
+
+  private void ExecuteMiverelCommand(MiverelStorageNode storageNode, Action<Server> command)
+  {
+    try
+    {
+      using (var miverelServer = GetServer(
+        storageNode.Ip,
+        storageNode.Port,
+        storageNode.Login,
+        storageNode.Password,
+        longOperation: true
+        ))
+      {
+        if (miverelServer is not null)
+        {
+          command.Invoke(miverelServer);
+        }
+        else
+        {
+          throw new MiveRelClientException("Connection to MiveRel server unknown error.");
+        }
+      }
+    }
+    catch (TimeoutException exception)
+    {
+      LogErrorMessage(exception, $"{command.Method.Name}, {nameof(TimeoutException)}.");
+      throw;
+    }
+    catch (Exception ex)
+    {
+      _logger.LogDebug(ex.Message);
+      LogErrorMessage(ex, command.Method.Name);
+      throw new MiveRelClientException(ex.Message);
+    }
+  }
+
+  private T ExecuteMiverelCommandWithResult<T>(MiverelStorageNode storageNode, Func<Server, T> command)
+  {
+    try
+    {
+      using (var miverelServer = GetServer(
+         storageNode.Ip,
+         storageNode.Port,
+        storageNode.Login,
+         storageNode.Password,
+        longOperation: true))
+      {
+        if (miverelServer is not null)
+        {
+          return command.Invoke(miverelServer);
+        }
+        else
+        {
+          throw new MiveRelClientException("Connection to MiveRel server unknown error.");
+        }
+      }
+    }
+    catch (TimeoutException exception)
+    {
+      LogErrorMessage(exception, $"{command.Method.Name}, {nameof(TimeoutException)}.");
+      throw;
+    }
+    catch (Exception ex)
+    {
+      _logger.LogDebug(ex.Message);
+      LogErrorMessage(ex, command.Method.Name);
+      throw new MiveRelClientException(ex.Message);
+    }
+  }
+
+  private MiverelDeviceInfo CreateSimpleDisk(
+    Server miverelServer,
+    string diskName,
+    string path,
+    decimal diskSizeBytes,
+    MiverelStorageNodeParam storageNode,
+    CacheMode cacheMode,
+    decimal cahceSize,
+    BlockSize blockSize)
+  {
+    var cm = ConvertCacheMode(cacheMode);
+    var sectorSize = ConvertBlockSize(blockSize);
+
+    var device = miverelServer.CreateImageFileDevice(
+      (ulong)diskSizeBytes,
+      diskName,
+      path,
+      sectorSize,
+      cm,
+      (ulong)cahceSize,
+      null);
+
+    var target = miverelServer.CreateTarget(diskName, null);
+
+    miverelServer.AttachDevice(target.alias, device.name);
+
+    var heartbeatIP = storageNode.SyncInterfaces.FirstOrDefault(p => p.Type == SyncInterfaceType.Heartbeat)?.Ip;
+    var deviceConnectionConfig = new List<MiverelDeviceConnectionConfig>()
+    {
+      new()
+      {
+        TargetIQN = target.name,
+        HeartbeatInterface = string.IsNullOrEmpty(heartbeatIP) ? [] : [ heartbeatIP ]
+      }
+    };
+
+    return new MiverelDeviceInfo
+    {
+      DeviceName = device.name,
+      DeviceSerial = device.serialId,
+      DeviceSize = diskSizeBytes,
+      DevicesConnectionConfig = deviceConnectionConfig,
+      TargetAlias = target.alias
+    };
+  }
+
+  /// <summary>
+  /// Turns an image device into an HA device, or extends an existing HA device, with the given
+  /// partners; the total partner count is capped at 2 besides the main node.
+  /// </summary>
+  private Device AddPartner(
+    Server miverelServer,
+    Device device,
+    MiverelStorageNodeParam mainNode,
+    MiverelStorageNodeParam[] partnersNodes,
+    bool majorityFailoverStrategy = false)
+  {
+    var sylerixSyncJournalMode = ConvertSyncJournalMode(mainNode.SyncJournalMode, mainNode.SyncJournalPath);
+    var mainTargetAlias = ExecuteMiverelCommand(mainNode,
+      server => GetTarget(server, device.targetId)).alias;
+
+    FillPartnersInfo(
+      mainTargetAlias,
+      partnersNodes,
+      out var partnersInfo);
+
+    var haSyncPartners = partnersInfo.Where(x => x.type == HaNodeType.HANODE_SYNC).ToArray();
+
+    if (device is HaDevice)
+    {
+      var currentHaPartners = miverelServer.GetHaPartners(device.name);
+      // Partners already attached to the HA device are dropped so they are not added twice.
+      haSyncPartners = haSyncPartners.Where(sp => !currentHaPartners.Any(hp => hp.target == sp.target)).ToArray();
+      partnersNodes = partnersNodes.Where(pn => !currentHaPartners.Any(hp => hp.target == pn.TargetName)).ToArray();
+
+      // With existing partners counted in, more than 2 partners are refused.
+      if (partnersNodes.Length + currentHaPartners.Length > 2)
+      {
+        throw new Exception("Max partners limited");
+      }
+    }
+
+
+    bool noWitness = partnersNodes.All(p => !p.Witness);
+
+    if (device is ImgDevice)
+    {
+      // IMG device adding partner - convert to HA
+      if (partnersNodes.Length > 2)
+      {
+        throw new Exception("Max partners limited");
+      }
+
+      // The image device is detached from its target before being recreated as an HA device under
+      // the same target name.
+      miverelServer.DetachDevice(device.targetName, device.name);
+
+      var asyncChannels = BuildPartnersConnection(
+        device.name,
+        false,
+        mainNode);
+
+      var failoverType = !noWitness || majorityFailoverStrategy ? HaFailoverType.HA_FAILOVER_NODE_MAJORITY : HaFailoverType.HA_FAILOVER_NORMAL;
+      device = miverelServer.CreateHaDevice(
+        device.name,
+        null,
+        device.targetName,
+        HaNodeType.HANODE_SYNC,
+        failoverType,
+        asyncChannels.ToArray(),
+        sylerixSyncJournalMode,
+        haSyncPartners
+        );
+    }// end if is ImgDevice
+    else if (device is HaDevice)
+    {
+      foreach (var partner in haSyncPartners)
+      {
+        var storageNodePartner = partnersNodes.FirstOrDefault(p => p.TargetName == partner.target);
+        // Partners are matched by address to reuse the parameters built by FillPartnersInfo.
+        var _partner = partnersInfo.FirstOrDefault(x => x.addr == partner.addr);
+
+        /* Partners HB channels */
+        _partner.channels = BuildPartnersConnection(
+          mainTargetAlias,
+          true,
+          storageNodePartner).ToArray();
+
+        var partnersChannels = BuildPartnersConnection(
+          mainTargetAlias,
+          false,
+          storageNodePartner);
+
+        // Each new sync partner is added only after all current data partners report a sync
+        // channel.
+        var validChannels = WaitChannels(miverelServer, device.name, validateSyncChannel);
+        validChannels.Wait();
+
+        miverelServer.AddHaPartner(
+          device.name,
+          partnersChannels.ToArray(),
+          sylerixSyncJournalMode,
+          _partner);
+      }
+
+      var failoverStrategy = (device as HaDevice).failoverType;
+      // The check runs after the sync partners were already added, so a refused witness leaves
+      // those partners in place.
+      if (failoverStrategy != HaFailoverType.HA_FAILOVER_NODE_MAJORITY && !noWitness)
+        throw new Exception("Only NodeMajority strategy for add witness partner");
+    } // end if is HaDevice
+
+    // The witness is added last, after the sync channels are up.
+    if (!noWitness)
+    {
+      _logger.LogInformation($"Start waiting for partner node sync channels valid for device '{device.name}'.");
+      var syncWaitTask = WaitChannels(miverelServer, device.name, validateSyncChannel);
+      syncWaitTask.Wait();
+      _logger.LogInformation($"Waiting for partner node synchronization of device '{device.name}' was completed. [Successfully: {!syncWaitTask.IsCanceled}]");
+
+      var witnessPartners = partnersNodes.FirstOrDefault(p => p.Witness);
+      var witnessInfo = partnersInfo.FirstOrDefault(x => x.type == HaNodeType.HANODE_WITNESS);
+
+      var witness = BuildPartnersConnection(
+        mainTargetAlias,
+        false,
+        witnessPartners);
+
+      miverelServer.AddHaPartner(
+        device.name,
+        witness.ToArray(),
+        sylerixSyncJournalMode,
+        witnessInfo);
+    }
+
+
+    return device;
+  }
+
+  public MiverelDevice AddPartner(
+    string diskId,
+    MiverelStorageNodeParam mainNode,
+    MiverelStorageNodeParam[] partnersNodes,
+    bool majorityFailoverStrategy = false)
+  {
+    // Runs on a connection to the main node; the device is looked up by id, not by name.
+    return ExecuteMiverelCommandWithResult(mainNode, server =>
+    {
+      var img_dev = server.Devices.FirstOrDefault(x => x.id.Equals(diskId));
+      if (img_dev is null)
+      {
+        throw new Exception("Device not found");
+      }
+
+      var haDevice = AddPartner(
+        server,
+        img_dev,
+        mainNode,
+        partnersNodes,
+        majorityFailoverStrategy);
+
+      return MiverelConvertHelper.GetMiverelDevice(haDevice, mainNode.Ip, _logger);
+    });
+  }
+
+  private List<ChannelsHaPartner> BuildPartnersConnection(
+    string deviceName,
+    bool connectionsFromPartners,
+    MiverelStorageNodeParam node)
+  {
+    var result = new List<ChannelsHaPartner>();
+    // connectionsFromPartners picks channels the partner uses to reach the main node instead of
+    // those the main node uses outward.
+    var connectionList = connectionsFromPartners ? node.ConnectionsFromPartners : node.ConnectionsToPartners;
+    foreach (var item in connectionList)
+    {
+      var iqn = BuildIQN(item.Ip, deviceName);
+
+      // Each interface becomes "ip:type:3260:1"; the port is always 3260 here, whatever port the
+      // interface carries.
+      var sync = item.Interfaces.Where(x => x.Type == SyncInterfaceType.Sync).Select(x => $"{x.Ip}:sync:3260:1").ToArray();
+      var heartbeat = item.Interfaces.Where(x => x.Type == SyncInterfaceType.Heartbeat).Select(x => $"{x.Ip}:heartbeat:3260:1").ToArray();
+
+      // Union removes duplicate channel strings; sync channels come before heartbeat ones.
+      var channels = string.Join(",", sync.Union(heartbeat));
+
+      var partnerConnection = new ChannelsHaPartner()
+      {
+        iqn = iqn,
+        channels = channels,
+      };
+
+      result.Add(partnerConnection);
+    }
+
+    return result;
+  }
+
+  /// <summary>
+  /// IQNs are lowercased, so IPs and device names that differ only by case map to the same IQN.
+  /// </summary>
+  private static string BuildIQN(string ip, string deviceName)
+  {
+    return string.Format("iqn.2008-08.com.miverelsoftware:{0}-{1}", ip, deviceName).ToLower();
+  }
+
+  /// <summary>
+  /// Creates the image file on the main node, wraps it into an HA device together with the sync
+  /// partners, then adds a witness if one is requested; the witness is added only after the sync
+  /// channels of the data partners are up.
+  /// </summary>
+  private MiverelDeviceInfo CreateHaDisk(
+    Server miverelServer,
+    string diskName,
+    decimal diskSizeBytes,
+    MiverelStorageNodeParam mainNode,
+    MiverelStorageNodeParam[] partnersNodes,
+    CacheMode cacheMode,
+    decimal cahceSize,
+    BlockSize blockSize,
+    SyncJournalMode syncJournalMode,
+    bool majorityFailoverStrategy = false)
+  {
+    var cm = ConvertCacheMode(cacheMode);
+    var sectorSize = ConvertBlockSize(blockSize);
+    var sylerixSyncJournalMode = ConvertSyncJournalMode(syncJournalMode, mainNode.SyncJournalPath);
+    var diskDevice = miverelServer.CreateImageFileDevice(
+      (ulong)diskSizeBytes, diskName, mainNode.Path, sectorSize, cm, (ulong)cahceSize, null);
+
+    // Any witness node forces node-majority failover; otherwise majority is used only when
+    // requested.
+    var noWitness = partnersNodes.All(p => !p.Witness);
+
+    FillPartnersInfo(
+        diskName,
+        partnersNodes,
+        out var partnersInfo);
+
+    // Main nodes channels list
+    var mainNodeChannelsList = BuildPartnersConnection(diskName, false, mainNode);
+
+    var haSyncPartners = partnersInfo.Where(x => x.type == HaNodeType.HANODE_SYNC).ToArray();
+
+    var failoverType = !noWitness || majorityFailoverStrategy ? HaFailoverType.HA_FAILOVER_NODE_MAJORITY : HaFailoverType.HA_FAILOVER_NORMAL;
+
+    // The main node IQN is derived from its IP and the device name, the same scheme partners get
+    // in FillPartnersInfo.
+    var targetIqn = BuildIQN(mainNode.Ip, diskDevice.name);
+
+    var haDevice = miverelServer.CreateHaDevice(
+      diskDevice.name,
+      null,
+      targetIqn,
+      HaNodeType.HANODE_SYNC,
+      failoverType,
+      mainNodeChannelsList.ToArray(),
+      sylerixSyncJournalMode,
+      haSyncPartners,
+      HaSyncType.HA_SYNC_TYPE_SINGLE_PARTNER_RESYNC
+      );
+
+    if (!noWitness)
+    {
+      var validChannels = WaitChannels(miverelServer, haDevice.name, validateSyncChannel);
+      validChannels.Wait();
+
+      _logger.LogInformation($"Add Witness Node.");
+      var witnessPartners = partnersNodes.FirstOrDefault(p => p.Witness);
+      var witnessInfo = partnersInfo.FirstOrDefault(x => x.type == HaNodeType.HANODE_WITNESS);
+
+      var witness = BuildPartnersConnection(
+        diskName,
+        false,
+        witnessPartners);
+
+      miverelServer.AddHaPartner(
+        haDevice.name,
+        witness.ToArray(),
+        sylerixSyncJournalMode,
+        witnessInfo);
+
+      _logger.LogInformation($"Witness partner has been successfully added.");
+    }
+
+    var heartbeatIP = mainNode.SyncInterfaces
+      .Where(p => p.Type == SyncInterfaceType.Heartbeat)
+      .Select(x => x.Ip)
+      .ToList();
+
+    var deviceConnectionConfig = new List<MiverelDeviceConnectionConfig>()
+    {
+      new()
+      {
+        TargetIQN = haDevice.targetName,
+        HeartbeatInterface = heartbeatIP.Count == 0 ? [] : [.. heartbeatIP]
+      }
+    };
+
+    // Appends one connection entry per HA partner after the main node entry, so the list holds the
+    // main target first.
+    GenerateDeviceConfig(miverelServer, haDevice, deviceConnectionConfig);
+
+    // Target lookup opens a second connection to the main node to read the alias of the target the
+    // HA device created.
+    var targetAlias = ExecuteMiverelCommand(mainNode, server => GetTarget(server, haDevice.targetId)).alias;
+
+    _logger.LogInformation("Target '" + targetAlias + "' found");
+
+
+    return new MiverelDeviceInfo
+    {
+      DeviceName = haDevice.name,
+      DeviceSerial = haDevice.serialId,
+      DeviceSize = diskSizeBytes,
+      DevicesConnectionConfig = deviceConnectionConfig,
+      TargetAlias = targetAlias
+    };
+  }
+
+  private void GenerateDeviceConfig(
+    Server miverelServer,
+    Device haDevice,
+    List<MiverelDeviceConnectionConfig> devicesConnectionConfig)
+  {
+    var haPartners = miverelServer.GetHaPartners(haDevice.name);
+
+    foreach (var item in haPartners)
+    {
+      devicesConnectionConfig.Add(new()
+      {
+        TargetIQN = item.target,
+        HeartbeatInterface = item.hbChannels.Any()
+          ? [.. item.hbChannels.Select(p => $"{p.ip.b1}.{p.ip.b2}.{p.ip.b3}.{p.ip.b4}")]
+          : [],
+      });
+    }
+  }
+
+  private void FillPartnersInfo(
+    string diskName,
+    MiverelStorageNodeParam[] partnersNodes,
+    out List<HaPartnerParams> partnersInfo)
+  {
+    partnersInfo = new List<HaPartnerParams>();
+
+    foreach (var node in partnersNodes)
+    {
+      // For a witness the incoming connection list is used instead of the outgoing one.
+      var syncOnly = node.Witness;
+
+      var partnerInfo = new HaPartnerParams
+      {
+        addr = node.Port != 0 ? $"{node.Ip}:{node.Port}" : node.Ip,
+        type = node.Witness ? HaNodeType.HANODE_WITNESS : HaNodeType.HANODE_SYNC,
+        location = node.Path,
+        target = BuildIQN(node.Ip, diskName),
+        channels = BuildPartnersConnection(diskName, syncOnly, node).ToArray(),
+        pathDirSyncJournal = node.SyncJournalPath
+      };
+
+      partnersInfo.Add(partnerInfo);
+    }
+  }
+
+  private async Task WaitSynchronizedPartners(Server miverelServer, Device haDevice, bool waitUntilSynchronized = false)
+  {
+    await WaitSynchronizedPartners(miverelServer, haDevice.name, waitUntilSynchronized);
+  }
+
+  /// <summary>
+  /// Polls partner status once a second for at most 10 minutes; on timeout it only logs a warning
+  /// and completes normally, so callers cannot tell success from timeout by the task state.
+  /// </summary>
+  private Task WaitSynchronizedPartners(Server miverelServer, string haName, bool waitUntilSynchronized)
+  {
+    // The token passed to Task.Run only prevents the start; inside the loop it is checked by
+    // polling IsCancellationRequested, so the task ends as completed, not canceled.
+    var waitSyncCanceletion = new CancellationTokenSource(TimeSpan.FromMinutes(10));
+    return Task.Run(async () =>
+    {
+      // When waiting is off the task returns at once, with only a warning logged.
+      if (!waitUntilSynchronized)
+      {
+        _logger.LogWarning($"Wait synchronization partners for current operation is turn off.");
+        return;
+      }
+
+      var parthetsSyncSuccess = false;
+      HaPartner[] haPartners;
+      do
+      {
+        haPartners = miverelServer.GetHaPartners(haName);
+
+        // Witness partners are excluded because only data partners report synchronization; with no
+        // data partners All returns true and the wait ends after the first poll.
+        parthetsSyncSuccess = haPartners
+          .Where(x => x.type != HaNodeType.HANODE_WITNESS)
+          .All(p => p.syncStatus == HaSyncStatus.SS_SYNCHRONIZED);
+
+
+        // The delay runs even after success, so every call takes at least one second.
+        await Task.Delay(TimeSpan.FromSeconds(1));
+      } while (!parthetsSyncSuccess && !waitSyncCanceletion.IsCancellationRequested);
+
+      if (waitSyncCanceletion.IsCancellationRequested && !parthetsSyncSuccess)
+      {
+        _logger.LogWarning($"WaitSynchronizedPartners timeout");
+      }
+    }, waitSyncCanceletion.Token);
+  }
+
+  /// <summary>
+  /// Same polling pattern as the sync wait, but the predicate decides readiness and there is no
+  /// delay once it holds.
+  /// </summary>
+  private Task WaitChannels(Server miverelServer, string haName, Func<HaPartner, bool> predicate)
+  {
+    var waitSyncCanceletion = new CancellationTokenSource(TimeSpan.FromMinutes(10));
+    return Task.Run(async () =>
+    {
+      var syncChannelSuccess = false;
+      HaPartner[] haPartners;
+      do
+      {
+        haPartners = miverelServer.GetHaPartners(haName);
+
+        // Witness nodes are skipped; with no data partners All is true at once.
+        syncChannelSuccess = haPartners
+          .Where(x => x.type != HaNodeType.HANODE_WITNESS)
+          .All(predicate);
+
+        if (!syncChannelSuccess)
+        {
+          await Task.Delay(TimeSpan.FromSeconds(1));
+        }
+      } while (!syncChannelSuccess && !waitSyncCanceletion.IsCancellationRequested);
+
+      if (waitSyncCanceletion.IsCancellationRequested && !syncChannelSuccess)
+      {
+        _logger.LogWarning($"WaitSyncChannels timeout");
+      }
+    }, waitSyncCanceletion.Token);
+  }
+
+  /// <summary>
+  /// Maintenance switch polling allows 20 minutes, twice the sync waits; the check runs before the
+  /// first delay, so an already finished command returns without sleeping.
+  /// </summary>
+  private Task WaitMaintenanceState(Server miverelServer, string device, ulong idCmd)
+  {
+    var waitSyncCanceletion = new CancellationTokenSource(TimeSpan.FromMinutes(20));
+    return Task.Run(async () =>
+    {
+      var isCompleted = false;
+      while (true)
+      {
+        miverelServer.IsCompletedSwitchMaintenanceMode(device, idCmd, ref isCompleted);
+        if (isCompleted)
+        {
+          break;
+        }
+
+        await Task.Delay(TimeSpan.FromSeconds(1));
+        // The timeout is tested only after a delay, so the last poll can finish up to one second
+        // past the limit.
+        if (waitSyncCanceletion.IsCancellationRequested)
+        {
+          _logger.LogWarning($"WaitMaintenanceState timeout");
+          break;
+        }
+
+      }
+    }, waitSyncCanceletion.Token);
+  }
+
+  private IEnumerable<MiverelStorageNodeParam> OrderNodesByPriority(IEnumerable<MiverelStorageNodeParam> storageNodes) =>
+    storageNodes.OrderBy(p => p.Priority);
+
+  private Target GetTarget(Server miverelServer, string targetId)
+  {
+    var target = miverelServer.Targets.FirstOrDefault(target => target.id == targetId);
+
+    return target;
+  }
+
+  private swapi.CacheMode ConvertCacheMode(CacheMode cacheMode)
+  {
+    switch (cacheMode)
+    {
+      case CacheMode.WriteBack: return swapi.CacheMode.CM_WRITE_BACK;
+      case CacheMode.ReadCache: return swapi.CacheMode.CM_READ_ONLY;
+      case CacheMode.None: return swapi.CacheMode.CM_NO_CACHE;
+      // Unknown cache modes fall back to no cache.
+      default:
+        _logger.LogWarning($"Not supported cache mode: '{cacheMode}'");
+        return swapi.CacheMode.CM_NO_CACHE;
+    }
+  }
+
+  private HaSettingsSyncJournal ConvertSyncJournalMode(SyncJournalMode syncJournalMode, string path)
+  {
+    switch (syncJournalMode)
+    {
+      case SyncJournalMode.Always:
+        return new HaSettingsSyncJournal { typeJournal = TypeSyncJournal.TSJ_YES, typeStrategy = TypeSyncStrategy.TSS_ALWAYS, pathDir = path };
+      case SyncJournalMode.OnMismatch:
+        return new HaSettingsSyncJournal { typeJournal = TypeSyncJournal.TSJ_YES, typeStrategy = TypeSyncStrategy.TSS_ON_MISMATCH, pathDir = path };
+      // Any other mode disables the journal with an empty path.
+      case SyncJournalMode.None:
+      default:
+        return new HaSettingsSyncJournal { typeJournal = TypeSyncJournal.TSJ_NO, typeStrategy = TypeSyncStrategy.TSS_NOT_USED, pathDir = "" };
+    }
+  }
+
+  private static AuthType GetSylerixChapAuthType(MiverelAuthTypeChap chapType) => chapType switch
+  {
+    MiverelAuthTypeChap.Mutual => AuthType.MUTUAL_CHAP,
+    MiverelAuthTypeChap.Chap => AuthType.CHAP,
+    _ => AuthType.NO_AUTH,
+  };
+
+  private SectorSize ConvertBlockSize(BlockSize blockSize)
+  {
+    switch (blockSize)
+    {
+      case BlockSize.Bs512:
+        return SectorSize.SECTOR_SIZE_512;
+      case BlockSize.Bs4096:
+        return SectorSize.SECTOR_SIZE_4096;
+      // Unknown block sizes fall back to 512-byte sectors.
+      default:
+        return SectorSize.SECTOR_SIZE_512;
+    }
+  }
+
+  private string GetDiskName(string filepath)
+  {
+    try
+    {
+      // Keeps the first two backslash-separated parts, e.g. "C:\pool\dev.img" gives "C:\pool".
+      string diskName = string.Join(@"\", filepath.Split(@"\").Take(2));
+      return diskName;
+    }
+    catch (Exception e)
+    {
+      _logger.LogDebug(e.Message);
+      LogErrorMessage(e, nameof(GetDiskName));
+    }
+
+    return filepath;
+  }
+
+  private MiverelStoragePool GetOtherDisksInfo(Server miverelServer, MiverelStoragePool miverelStoragePool)
+  {
+    try
+    {
+      // Devices on the disk of the pool path are skipped so that disk is not counted twice; this
+      // opens new connections through GetTargets.
+      var disknames = GetTargets().Where(x => x.Device != null).Select(x => GetDiskName(x.Device.FilePath)).Where(x => x != GetDiskName(miverelStoragePool.StoragePoolPath)).Distinct();
+
+      foreach (var diskname in disknames)
+      {
+        var diskSize = miverelServer.GetDiskSize(diskname);
+
+        miverelStoragePool.Size += diskSize.total;
+        miverelStoragePool.SizeRemaining += diskSize.free;
+      }
+    }
+    catch (Exception e)
+    {
+      _logger.LogDebug(e.Message);
+      LogErrorMessage(e, nameof(GetOtherDisksInfo));
+    }
+
+    return miverelStoragePool;
+  }
+
+  private void ValidateCredentials(string login, string password)
+  {
+    if (string.IsNullOrEmpty(login) || string.IsNullOrEmpty(password))
+    {
+      string message = string.Empty;
+      if (string.IsNullOrEmpty(login))
+      {
+        message += "Login is empty.";
+      }
+
+      if (string.IsNullOrEmpty(password))
+      {
+        message += "Password is empty.";
+      }
+
+      throw new System.Security.Authentication.InvalidCredentialException(message);
+    }
+  }
+
+  /// <summary>
+  /// Only the date part before the first space is parsed as yyyy-MM-dd; on failure the error is
+  /// logged and DateTime.MinValue is returned, not null.
+  /// </summary>
+  private DateTime? ConvertExpirationDate(string expirationDate)
+  {
+    if (string.IsNullOrEmpty(expirationDate))
+    {
+      return null;
+    }
+
+    var newDate = expirationDate.Split(" ").First();
+    if (!DateTime.TryParseExact(newDate, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime result))
+    {
+      _logger.LogError($"Can't parse '{expirationDate}' to date");
+      return result;
+    }
+
+    return result;
+  }
+
+  /// <summary>
+  /// A nonzero code throws with the library's last error message.
+  /// </summary>
+  private void CheckError(int error)
+  {
+    if (error == 0)
+    {
+      return;
+    }
+
+    string errorMessage = GetLastErrorMessage();
+    _logger.LogError($"MiveRelClient action failed: [ Error code: {error}, message: {errorMessage}]");
+    throw new MiveRelClientException(errorMessage);
+  }
+
+  private MiveRel.sylerix.swapi.HaChannelType MapChannelType(HaChannelType channelType)
+  {
+    return channelType switch
+    {
+      HaChannelType.Data => MiveRel.sylerix.swapi.HaChannelType.Data,
+      HaChannelType.Heartbeat => MiveRel.sylerix.swapi.HaChannelType.Heartbeat,
+      _ => throw new NotSupportedException("Not supported channel type")
+    };
+  }
+  #endregion private methods
+}
