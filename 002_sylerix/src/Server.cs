@@ -358,10 +358,13 @@ namespace sylerix
             return props;
         }
 
-        public swapi.Target CreateTarget(string alias)
+        /// <summary>
+        /// A null name lets the node make the target's IQN.
+        /// </summary>
+        public swapi.Target CreateTarget(string alias, string name = null)
         {
             swapi.Target target;
-            var err = swapi.CreateTarget(handle, alias, out target);
+            var err = swapi.CreateTarget(handle, alias, name, out target);
             ProcessError(err);
 
             return target;
@@ -413,14 +416,14 @@ namespace sylerix
         }
 
         public swapi.HaDevice CreateHaDevice(string storage, string name, string target,
-            swapi.HaNodeType type, swapi.HaFailoverType failover, string channels,
+            swapi.HaNodeType type, swapi.HaFailoverType failover, swapi.ChannelsHaPartner[] channels,
             swapi.HaSettingsSyncJournal settingsSyncJournal, swapi.HaPartnerParams[] @params,
             swapi.HaSyncType syncType, string syncSource = null, swapi.ProgressProc callback = null)
         {
             swapi.HaDevice haDevice;
             // The @params array must not be null, because its Length is sent as the partner count.
             // The callback may be null and is handed to the library unchanged.
-            ProcessError(swapi.CreateHaDevice(handle, storage, name, target, type, failover, channels, settingsSyncJournal,
+            ProcessError(swapi.CreateHaDevice(handle, storage, name, target, type, failover, channels, (uint)channels.Length, settingsSyncJournal,
                 @params, (uint)@params.Length, syncType, syncSource, callback, out haDevice));
 
             return haDevice;
@@ -534,6 +537,66 @@ namespace sylerix
         {
             var err = swapi.SyncHaDevice(handle, device, type, source);
             ProcessError(err);
+        }
+
+        public void AddHaPartnerChannel(string device, string partnerIqn, string ip, ushort port, swapi.HaChannelType type)
+        {
+            ProcessError(swapi.AddHaPartnerChannel(handle, device, partnerIqn, ip, port, type));
+        }
+
+        public void RemoveHaPartnerChannel(string device, string partnerIqn, string ip, ushort port, swapi.HaChannelType type)
+        {
+            ProcessError(swapi.RemoveHaPartnerChannel(handle, device, partnerIqn, ip, port, type));
+        }
+
+        public swapi.VtlPatterns ListVtlPatterns()
+        {
+            swapi.VtlPatterns patterns;
+            ProcessError(swapi.ListVtlPatterns(handle, out patterns));
+
+            return patterns;
+        }
+
+        public swapi.VtlDevice CreateVtlDevice(string pattern, string name, string location, bool fillStorageSlotsWithEmptyTapes)
+        {
+            swapi.VtlDevice device;
+            ProcessError(swapi.CreateVtlDevice(handle, pattern, name, location, fillStorageSlotsWithEmptyTapes, out device));
+
+            return device;
+        }
+
+        public void CreateVtlTape(string device, swapi.TapeType type, string barcode, string location, int count,
+            ulong maxSizeMb, ulong partSizeMb, bool unlimited)
+        {
+            ProcessError(swapi.CreateVtlTape(handle, device, type, barcode, location, count, maxSizeMb, partSizeMb, unlimited));
+        }
+
+        public void DeleteVtlTape(string device, string barcode, bool deleteFiles, bool forget, bool deleteFromCloud)
+        {
+            ProcessError(swapi.DeleteVtlTape(handle, device, barcode, deleteFiles, forget, deleteFromCloud));
+        }
+
+        public void RemoveVtlTape(string device, string barcode, int slot)
+        {
+            ProcessError(swapi.RemoveVtlTape(handle, device, barcode, slot));
+        }
+
+        public void InsertVtlTape(string device, string barcode, int slot, string pathDirTapesLocation)
+        {
+            ProcessError(swapi.InsertVtlTape(handle, device, barcode, slot, pathDirTapesLocation));
+        }
+
+        public swapi.VtlTapes ListVtlTapes(string device, string barcode, string location, bool offlineShelf)
+        {
+            swapi.VtlTapes tapes;
+            ProcessError(swapi.ListVtlTapes(handle, device, barcode, location, offlineShelf, out tapes));
+
+            return tapes;
+        }
+
+        public void WriteProtectVtlTape(string device, string barcode, bool protect)
+        {
+            ProcessError(swapi.WriteProtectVtlTape(handle, device, barcode, protect));
         }
     }
 }

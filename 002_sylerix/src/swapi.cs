@@ -286,6 +286,19 @@ namespace sylerix
 			MutualChap = 2
 		}
 
+		public enum TapeType
+		{
+			Undefined = 0,
+			LTO1 = 1,
+			LTO2 = 2,
+			LTO3 = 3,
+			LTO4 = 4,
+			LTO5 = 5,
+			LTO6 = 6,
+			LTO7 = 7,
+			LTO8 = 8,
+		}
+
 		public enum LogLevel
 		{
 			Disabled = 0,
@@ -480,6 +493,32 @@ namespace sylerix
 			[MarshalAs(UnmanagedType.I1)]
 			public readonly bool deduplication;
 			public readonly string dedupRatio;
+			[MarshalAs(UnmanagedType.I1)]
+			public readonly bool writeProtected;
+			public readonly string path;
+		}
+
+		/// <summary>
+		/// A tape on the offline shelf. Bit 0x02000000 of state marks it write protected.
+		/// </summary>
+		[StructLayout(LayoutKind.Sequential)]
+		public class OfflineTapeInfo : NativeObject
+		{
+			public readonly string barcode;
+			public readonly string size;
+			public readonly string type;
+			public readonly string used;
+			public readonly string path;
+			public readonly int state;
+		}
+
+		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
+		public class OfflineShelfList : NativeArray
+		{
+			public OfflineTapeInfo[] GetArray()
+			{
+				return GetArray<OfflineTapeInfo>();
+			}
 		}
 
 		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
@@ -521,7 +560,15 @@ namespace sylerix
 			public readonly int slotsimpexp;
 			public readonly int slotsstorage;
 			public readonly int slotsavailable;
-			public readonly string offlineshelf;
+
+			/// <summary>
+			/// Embedded native list of the tapes on the offline shelf.
+			/// </summary>
+			private readonly OfflineShelfList _offlineshelf;
+			public OfflineTapeInfo[] offlineshelf
+			{
+				get { return _offlineshelf.GetArray(); }
+			}
 
 			/// <summary>
 			/// Must sit at this exact position: the native record stores the tape list inline here.
@@ -553,15 +600,17 @@ namespace sylerix
 			public readonly int timeglassier;
 			public readonly int timearchieve;
 			public readonly int timedelete;
+			public readonly string tapespath;
 
 			/// <summary>
-			/// The base Device holds no nested lists, so only the tape list needs to be released
+			/// The base Device holds no nested lists, so only the tape lists need to be released
 			/// here.
 			/// </summary>
 			public override void Dispose(bool disposing)
 			{
 				lock (this)
 				{
+					_offlineshelf.Dispose(disposing);
 					_tapesinfo.Dispose(disposing);
 				}
 			}
@@ -932,6 +981,42 @@ namespace sylerix
 			}
 		}
 
+		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
+		public class VtlPatterns : NativeObject
+		{
+			private readonly StrList _patterns;
+			public string[] patterns
+			{
+				get { return _patterns.GetArray(); }
+			}
+
+			public override void Dispose(bool disposing)
+			{
+				lock (this)
+				{
+					_patterns.Dispose(disposing);
+				}
+			}
+		}
+
+		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
+		public class VtlTapes : NativeObject
+		{
+			private readonly StrList _tapesinuse;
+			public string[] tapesinuse
+			{
+				get { return _tapesinuse.GetArray(); }
+			}
+
+			public override void Dispose(bool disposing)
+			{
+				lock (this)
+				{
+					_tapesinuse.Dispose(disposing);
+				}
+			}
+		}
+
 		[StructLayout(LayoutKind.Sequential)]
 		public class ServiceInfoBanner : NativeObject
 		{
@@ -1017,6 +1102,10 @@ namespace sylerix
 			public readonly bool isLocalHypervisorForbidden;
 			[MarshalAs(UnmanagedType.I1)]
 			public readonly bool isLocalHypervisorDetected;
+			[MarshalAs(UnmanagedType.I1)]
+			public readonly bool webVtlAllowed;
+			[MarshalAs(UnmanagedType.I1)]
+			public readonly bool webHaAllowed;
 
 			public override void Dispose(bool disposing)
 			{
@@ -1886,7 +1975,7 @@ namespace sylerix
 		/// </summary>
 		[DllImport("swapi", EntryPoint = "SwCreateHaDevice", CallingConvention = CallingConvention.StdCall)]
 		public static extern int CreateHaDevice(IntPtr handle, string storage, string name, string target, HaNodeType type,
-			HaFailoverType failover, string channels, HaSettingsSyncJournal settingsSyncJournal, HaPartnerParams[] @params, uint count, HaSyncType syncType, string syncSource, ProgressProc callback, out HaDevice device);
+			HaFailoverType failover, ChannelsHaPartner[] channels, uint countChannels, HaSettingsSyncJournal settingsSyncJournal, HaPartnerParams[] @params, uint count, HaSyncType syncType, string syncSource, ProgressProc callback, out HaDevice device);
 
 		/// <summary>
 		/// Each count argument must equal the length of the array it belongs to.
@@ -1903,7 +1992,7 @@ namespace sylerix
 			uint countTargets, bool removeData);
 
 		[DllImport("swapi", EntryPoint = "SwCreateTarget", CallingConvention = CallingConvention.StdCall)]
-		public static extern int CreateTarget(IntPtr handle, string alias, out Target target);
+		public static extern int CreateTarget(IntPtr handle, string alias, string name, out Target target);
 
 		[DllImport("swapi", EntryPoint = "SwRemoveTarget", CallingConvention = CallingConvention.StdCall)]
 		public static extern int RemoveTarget(IntPtr handle, string name, bool force);
@@ -1956,6 +2045,39 @@ namespace sylerix
 
 		[DllImport("swapi", EntryPoint = "SwSyncHaDevice", CallingConvention = CallingConvention.StdCall)]
 		public static extern int SyncHaDevice(IntPtr handle, string device, HaSyncType type, string source);
+
+		[DllImport("swapi", EntryPoint = "SwAddHaPartnerChannel", CallingConvention = CallingConvention.StdCall)]
+		public static extern int AddHaPartnerChannel(IntPtr handle, string device, string partner, string ip, ushort port, HaChannelType type);
+
+		[DllImport("swapi", EntryPoint = "SwRemoveHaPartnerChannel", CallingConvention = CallingConvention.StdCall)]
+		public static extern int RemoveHaPartnerChannel(IntPtr handle, string device, string partner, string ip, ushort port, HaChannelType type);
+
+		[DllImport("swapi", EntryPoint = "SwListVtlPatterns", CallingConvention = CallingConvention.StdCall)]
+		public static extern int ListVtlPatterns(IntPtr handle, out VtlPatterns patterns);
+
+		[DllImport("swapi", EntryPoint = "SwCreateVtlDevice", CallingConvention = CallingConvention.StdCall)]
+		public static extern int CreateVtlDevice(IntPtr handle, string pattern, string name, string location, bool fillStorageSlots, out VtlDevice device);
+
+		[DllImport("swapi", EntryPoint = "SwCreateVtlTape", CallingConvention = CallingConvention.StdCall)]
+		public static extern int CreateVtlTape(IntPtr handle, string device, TapeType type, string barcode, string location, int count, ulong maxSizeMb, ulong partSizeMb, bool unlimited);
+
+		[DllImport("swapi", EntryPoint = "SwDeleteVtlTape", CallingConvention = CallingConvention.StdCall)]
+		public static extern int DeleteVtlTape(IntPtr handle, string device, string barcode, bool deleteFiles, bool forget, bool deleteFromCloud);
+
+		/// <summary>
+		/// The tape is named by its barcode or, when the barcode is null, by its slot.
+		/// </summary>
+		[DllImport("swapi", EntryPoint = "SwRemoveVtlTape", CallingConvention = CallingConvention.StdCall)]
+		public static extern int RemoveVtlTape(IntPtr handle, string device, string barcode, int slot);
+
+		[DllImport("swapi", EntryPoint = "SwInsertVtlTape", CallingConvention = CallingConvention.StdCall)]
+		public static extern int InsertVtlTape(IntPtr handle, string device, string barcode, int slot, string pathDirTapesLocation);
+
+		[DllImport("swapi", EntryPoint = "SwListVtlTapes", CallingConvention = CallingConvention.StdCall)]
+		public static extern int ListVtlTapes(IntPtr handle, string device, string barcode, string location, bool offlineShelf, out VtlTapes tapes);
+
+		[DllImport("swapi", EntryPoint = "SwWriteProtectVtlTape", CallingConvention = CallingConvention.StdCall)]
+		public static extern int WriteProtectVtlTape(IntPtr handle, string device, string barcode, bool protect);
 
 		/// <summary>
 		/// The delegate passed here must be kept alive by the caller for as long as the native side

@@ -5,8 +5,8 @@ using MiveRel.Service.Client.Common.Serialization;
 using MiveRel.Service.Client.Common.Types;
 using MiveRel.Service.Client.Common.Types.VTL.Device;
 using MiveRel.Service.Client.Common.Types.VTL.Tape;
-using MiveRel.sylerix;
-using static MiveRel.sylerix.swapi;
+using sylerix;
+using static sylerix.swapi;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -18,6 +18,7 @@ using System.Threading.Tasks;
 using CacheMode = MiveRel.Service.Client.Common.Types.CacheMode;
 using HaChannelType = MiveRel.Service.Client.Common.Types.HaChannelType;
 using LicenseFileInfo = MiveRel.Service.Client.Common.Types.LicenseFileInfo;
+using LogLevel = Microsoft.Extensions.Logging.LogLevel;
 
 namespace MiveRel.Service.Client.SYLERIX;
 
@@ -228,14 +229,14 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
   private static HaSyncType ConvertSyncType(MiverelHaSyncType syncType) =>
     syncType switch
     {
-      MiverelHaSyncType.FullSync => HaSyncType.HA_SYNC_TYPE_FULLSYNC,
-      MiverelHaSyncType.Good => HaSyncType.HA_SYNC_TYPE_GOOD,
-      MiverelHaSyncType.Normal => HaSyncType.HA_SYNC_TYPE_NORMAL,
-      MiverelHaSyncType.Fast => HaSyncType.HA_SYNC_TYPE_FAST,
-      MiverelHaSyncType.FullResync => HaSyncType.HA_SYNC_TYPE_FULLRESYNC,
-      MiverelHaSyncType.SinglePartnerResync => HaSyncType.HA_SYNC_TYPE_SINGLE_PARTNER_RESYNC,
-      MiverelHaSyncType.Diff => HaSyncType.HA_SYNC_TYPE_DIFF,
-      _ => HaSyncType.HA_SYNC_TYPE_UNDEFINED
+      MiverelHaSyncType.Full => HaSyncType.Full,
+      MiverelHaSyncType.Fast => HaSyncType.Fast,
+      MiverelHaSyncType.Clear => HaSyncType.Clear,
+      MiverelHaSyncType.Stop => HaSyncType.Stop,
+      MiverelHaSyncType.Snapshot => HaSyncType.Snapshot,
+      MiverelHaSyncType.FullSnapshot => HaSyncType.FullSnapshot,
+      MiverelHaSyncType.FullHash => HaSyncType.FullHash,
+      _ => HaSyncType.Unknown
     };
 
   public void SyncHaDevice(string device, MiverelHaSyncType syncType, string source, IMiveRelServiceClient.Progress progress)
@@ -454,7 +455,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       {
         Ip = $"{x.ip.b1}.{x.ip.b2}.{x.ip.b3}.{x.ip.b4}",
         Port = (int)x.port,
-        Type = SyncInterfaceType.Heartbeat,
+        Type = SyncInterfaceType.HEARTBEAT,
         IsDown = !x.valid,
         Target = partner.target
       }) ?? []);
@@ -463,7 +464,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       {
         Ip = $"{x.ip.b1}.{x.ip.b2}.{x.ip.b3}.{x.ip.b4}",
         Port = (int)x.port,
-        Type = SyncInterfaceType.Sync,
+        Type = SyncInterfaceType.SYNC,
         IsDown = !x.valid,
         Target = partner.target,
       }) ?? []);
@@ -514,7 +515,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       {
         // None disables the journal; other modes are cast straight to the server strategy enum, so
         // their numeric values must match; paths must not be null.
-        miverelServer.ModifySettingsSyncJournal(device, mode == SyncJournalMode.None ? TypeSyncJournal.TSJ_NO : TypeSyncJournal.TSJ_YES, (TypeSyncStrategy)mode, paths, (uint)paths.Length);
+        miverelServer.ModifySettingsSyncJournal(device, mode == SyncJournalMode.RAM ? TypeSyncJournal.Ram : TypeSyncJournal.File, (TypeSyncStrategy)mode, paths, (uint)paths.Length);
       }
     }
     catch (Exception ex)
@@ -587,8 +588,8 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
     IEnumerable<MiverelStorageNodeParam> targetStorageNodes,
     CacheMode cacheMode,
     decimal cacheSizeMb,
-    BlockSize blockSize = BlockSize.Bs512,
-    SyncJournalMode syncJournalMode = SyncJournalMode.None,
+    BlockSize blockSize = BlockSize.Size512,
+    SyncJournalMode syncJournalMode = SyncJournalMode.RAM,
     bool majorityFailoverStrategy = false)
   {
     // Cache size arrives in MB and the server expects bytes, e.g. 128 MB becomes 134217728.
@@ -875,7 +876,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
         string[] sources = { source };
         string[] destinations = [];
         string[] targets = { target };
-        miverelServer.AddAclRecord("Ban initiator", sources, destinations, AclScope.SCOPE_ISCSI, AclAction.ACL_ACTION_DENY, count, targets);
+        miverelServer.AddAclRecord("Ban initiator", sources, destinations, AclScope.Iscsi, AclAction.Deny, count, targets);
         // Existing sessions of the banned initiator are dropped after the deny rule is added.
         miverelServer.DisconnectInitiator(target, source);
       }
@@ -895,7 +896,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       _logger.LogDebug($"{nameof(RemoveACL)}: [{nameof(id)}: {id}]");
       using (var miverelServer = GetServer(Ip, Port, Login, _password))
       {
-        miverelServer.RemoveAclRecord(id, AclScope.SCOPE_ISCSI);
+        miverelServer.RemoveAclRecord(id, AclScope.Iscsi);
       }
 
     }
@@ -915,7 +916,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       {
         // If no record has this id, record is null and the update throws.
         var record = miverelServer.ACLRecordsIscsi.Where(r => r.id == id).FirstOrDefault();
-        miverelServer.UpdateAclRecord(id, AclScope.SCOPE_ISCSI, record.name, record.sources, record.destinations, allow ? AclAction.ACL_ACTION_ALLOW : AclAction.ACL_ACTION_DENY, record.targets);
+        miverelServer.UpdateAclRecord(id, AclScope.Iscsi, record.name, record.sources, record.destinations, allow ? AclAction.Allow : AclAction.Deny, record.targets);
       }
 
     }
@@ -1632,7 +1633,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
 
     miverelServer.AttachDevice(target.alias, device.name);
 
-    var heartbeatIP = storageNode.SyncInterfaces.FirstOrDefault(p => p.Type == SyncInterfaceType.Heartbeat)?.Ip;
+    var heartbeatIP = storageNode.SyncInterfaces.FirstOrDefault(p => p.Type == SyncInterfaceType.HEARTBEAT)?.Ip;
     var deviceConnectionConfig = new List<MiverelDeviceConnectionConfig>()
     {
       new()
@@ -1672,7 +1673,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       partnersNodes,
       out var partnersInfo);
 
-    var haSyncPartners = partnersInfo.Where(x => x.type == HaNodeType.HANODE_SYNC).ToArray();
+    var haSyncPartners = partnersInfo.Where(x => x.type == HaNodeType.Sync).ToArray();
 
     if (device is HaDevice)
     {
@@ -1708,16 +1709,17 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
         false,
         mainNode);
 
-      var failoverType = !noWitness || majorityFailoverStrategy ? HaFailoverType.HA_FAILOVER_NODE_MAJORITY : HaFailoverType.HA_FAILOVER_NORMAL;
+      var failoverType = !noWitness || majorityFailoverStrategy ? HaFailoverType.NodeMajority : HaFailoverType.Heartbeat;
       device = miverelServer.CreateHaDevice(
         device.name,
         null,
         device.targetName,
-        HaNodeType.HANODE_SYNC,
+        HaNodeType.Sync,
         failoverType,
         asyncChannels.ToArray(),
         sylerixSyncJournalMode,
-        haSyncPartners
+        haSyncPartners,
+        HaSyncType.Full
         );
     }// end if is ImgDevice
     else if (device is HaDevice)
@@ -1729,10 +1731,10 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
         var _partner = partnersInfo.FirstOrDefault(x => x.addr == partner.addr);
 
         /* Partners HB channels */
-        _partner.channels = BuildPartnersConnection(
+        _partner.channels = string.Join(",", BuildPartnersConnection(
           mainTargetAlias,
           true,
-          storageNodePartner).ToArray();
+          storageNodePartner).Select(c => c.channels));
 
         var partnersChannels = BuildPartnersConnection(
           mainTargetAlias,
@@ -1747,6 +1749,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
         miverelServer.AddHaPartner(
           device.name,
           partnersChannels.ToArray(),
+          [],
           sylerixSyncJournalMode,
           _partner);
       }
@@ -1754,7 +1757,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       var failoverStrategy = (device as HaDevice).failoverType;
       // The check runs after the sync partners were already added, so a refused witness leaves
       // those partners in place.
-      if (failoverStrategy != HaFailoverType.HA_FAILOVER_NODE_MAJORITY && !noWitness)
+      if (failoverStrategy != HaFailoverType.NodeMajority && !noWitness)
         throw new Exception("Only NodeMajority strategy for add witness partner");
     } // end if is HaDevice
 
@@ -1767,7 +1770,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       _logger.LogInformation($"Waiting for partner node synchronization of device '{device.name}' was completed. [Successfully: {!syncWaitTask.IsCanceled}]");
 
       var witnessPartners = partnersNodes.FirstOrDefault(p => p.Witness);
-      var witnessInfo = partnersInfo.FirstOrDefault(x => x.type == HaNodeType.HANODE_WITNESS);
+      var witnessInfo = partnersInfo.FirstOrDefault(x => x.type == HaNodeType.Witness);
 
       var witness = BuildPartnersConnection(
         mainTargetAlias,
@@ -1777,6 +1780,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       miverelServer.AddHaPartner(
         device.name,
         witness.ToArray(),
+        [],
         sylerixSyncJournalMode,
         witnessInfo);
     }
@@ -1826,8 +1830,8 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
 
       // Each interface becomes "ip:type:3260:1"; the port is always 3260 here, whatever port the
       // interface carries.
-      var sync = item.Interfaces.Where(x => x.Type == SyncInterfaceType.Sync).Select(x => $"{x.Ip}:sync:3260:1").ToArray();
-      var heartbeat = item.Interfaces.Where(x => x.Type == SyncInterfaceType.Heartbeat).Select(x => $"{x.Ip}:heartbeat:3260:1").ToArray();
+      var sync = item.Interfaces.Where(x => x.Type == SyncInterfaceType.SYNC).Select(x => $"{x.Ip}:sync:3260:1").ToArray();
+      var heartbeat = item.Interfaces.Where(x => x.Type == SyncInterfaceType.HEARTBEAT).Select(x => $"{x.Ip}:heartbeat:3260:1").ToArray();
 
       // Union removes duplicate channel strings; sync channels come before heartbeat ones.
       var channels = string.Join(",", sync.Union(heartbeat));
@@ -1887,9 +1891,9 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
     // Main nodes channels list
     var mainNodeChannelsList = BuildPartnersConnection(diskName, false, mainNode);
 
-    var haSyncPartners = partnersInfo.Where(x => x.type == HaNodeType.HANODE_SYNC).ToArray();
+    var haSyncPartners = partnersInfo.Where(x => x.type == HaNodeType.Sync).ToArray();
 
-    var failoverType = !noWitness || majorityFailoverStrategy ? HaFailoverType.HA_FAILOVER_NODE_MAJORITY : HaFailoverType.HA_FAILOVER_NORMAL;
+    var failoverType = !noWitness || majorityFailoverStrategy ? HaFailoverType.NodeMajority : HaFailoverType.Heartbeat;
 
     // The main node IQN is derived from its IP and the device name, the same scheme partners get
     // in FillPartnersInfo.
@@ -1899,12 +1903,12 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       diskDevice.name,
       null,
       targetIqn,
-      HaNodeType.HANODE_SYNC,
+      HaNodeType.Sync,
       failoverType,
       mainNodeChannelsList.ToArray(),
       sylerixSyncJournalMode,
       haSyncPartners,
-      HaSyncType.HA_SYNC_TYPE_SINGLE_PARTNER_RESYNC
+      HaSyncType.Full
       );
 
     if (!noWitness)
@@ -1914,7 +1918,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
 
       _logger.LogInformation($"Add Witness Node.");
       var witnessPartners = partnersNodes.FirstOrDefault(p => p.Witness);
-      var witnessInfo = partnersInfo.FirstOrDefault(x => x.type == HaNodeType.HANODE_WITNESS);
+      var witnessInfo = partnersInfo.FirstOrDefault(x => x.type == HaNodeType.Witness);
 
       var witness = BuildPartnersConnection(
         diskName,
@@ -1924,6 +1928,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       miverelServer.AddHaPartner(
         haDevice.name,
         witness.ToArray(),
+        [],
         sylerixSyncJournalMode,
         witnessInfo);
 
@@ -1931,7 +1936,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
     }
 
     var heartbeatIP = mainNode.SyncInterfaces
-      .Where(p => p.Type == SyncInterfaceType.Heartbeat)
+      .Where(p => p.Type == SyncInterfaceType.HEARTBEAT)
       .Select(x => x.Ip)
       .ToList();
 
@@ -1999,10 +2004,10 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       var partnerInfo = new HaPartnerParams
       {
         addr = node.Port != 0 ? $"{node.Ip}:{node.Port}" : node.Ip,
-        type = node.Witness ? HaNodeType.HANODE_WITNESS : HaNodeType.HANODE_SYNC,
+        type = node.Witness ? HaNodeType.Witness : HaNodeType.Sync,
         location = node.Path,
         target = BuildIQN(node.Ip, diskName),
-        channels = BuildPartnersConnection(diskName, syncOnly, node).ToArray(),
+        channels = string.Join(",", BuildPartnersConnection(diskName, syncOnly, node).Select(c => c.channels)),
         pathDirSyncJournal = node.SyncJournalPath
       };
 
@@ -2042,8 +2047,8 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
         // Witness partners are excluded because only data partners report synchronization; with no
         // data partners All returns true and the wait ends after the first poll.
         parthetsSyncSuccess = haPartners
-          .Where(x => x.type != HaNodeType.HANODE_WITNESS)
-          .All(p => p.syncStatus == HaSyncStatus.SS_SYNCHRONIZED);
+          .Where(x => x.type != HaNodeType.Witness)
+          .All(p => p.syncStatus == HaSyncStatus.Synchronized);
 
 
         // The delay runs even after success, so every call takes at least one second.
@@ -2074,7 +2079,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
 
         // Witness nodes are skipped; with no data partners All is true at once.
         syncChannelSuccess = haPartners
-          .Where(x => x.type != HaNodeType.HANODE_WITNESS)
+          .Where(x => x.type != HaNodeType.Witness)
           .All(predicate);
 
         if (!syncChannelSuccess)
@@ -2102,7 +2107,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       var isCompleted = false;
       while (true)
       {
-        miverelServer.IsCompletedSwitchMaintenanceMode(device, idCmd, ref isCompleted);
+        miverelServer.IsCompletedSwitchMaintenanceMode(device, idCmd, out isCompleted);
         if (isCompleted)
         {
           break;
@@ -2135,13 +2140,13 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
   {
     switch (cacheMode)
     {
-      case CacheMode.WriteBack: return swapi.CacheMode.CM_WRITE_BACK;
-      case CacheMode.ReadCache: return swapi.CacheMode.CM_READ_ONLY;
-      case CacheMode.None: return swapi.CacheMode.CM_NO_CACHE;
+      case CacheMode.WriteBack: return swapi.CacheMode.WriteBack;
+      case CacheMode.WriteThrough: return swapi.CacheMode.WriteThrough;
+      case CacheMode.None: return swapi.CacheMode.None;
       // Unknown cache modes fall back to no cache.
       default:
         _logger.LogWarning($"Not supported cache mode: '{cacheMode}'");
-        return swapi.CacheMode.CM_NO_CACHE;
+        return swapi.CacheMode.None;
     }
   }
 
@@ -2149,35 +2154,35 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
   {
     switch (syncJournalMode)
     {
-      case SyncJournalMode.Always:
-        return new HaSettingsSyncJournal { typeJournal = TypeSyncJournal.TSJ_YES, typeStrategy = TypeSyncStrategy.TSS_ALWAYS, pathDir = path };
-      case SyncJournalMode.OnMismatch:
-        return new HaSettingsSyncJournal { typeJournal = TypeSyncJournal.TSJ_YES, typeStrategy = TypeSyncStrategy.TSS_ON_MISMATCH, pathDir = path };
+      case SyncJournalMode.DiskContinuous:
+        return new HaSettingsSyncJournal { typeJournal = TypeSyncJournal.File, typeStrategy = TypeSyncStrategy.Continous, pathDir = path };
+      case SyncJournalMode.DiskFailure:
+        return new HaSettingsSyncJournal { typeJournal = TypeSyncJournal.File, typeStrategy = TypeSyncStrategy.Failure, pathDir = path };
       // Any other mode disables the journal with an empty path.
-      case SyncJournalMode.None:
+      case SyncJournalMode.RAM:
       default:
-        return new HaSettingsSyncJournal { typeJournal = TypeSyncJournal.TSJ_NO, typeStrategy = TypeSyncStrategy.TSS_NOT_USED, pathDir = "" };
+        return new HaSettingsSyncJournal { typeJournal = TypeSyncJournal.Ram, typeStrategy = TypeSyncStrategy.None, pathDir = "" };
     }
   }
 
   private static AuthType GetSylerixChapAuthType(MiverelAuthTypeChap chapType) => chapType switch
   {
-    MiverelAuthTypeChap.Mutual => AuthType.MUTUAL_CHAP,
-    MiverelAuthTypeChap.Chap => AuthType.CHAP,
-    _ => AuthType.NO_AUTH,
+    MiverelAuthTypeChap.MutualChap => AuthType.MutualChap,
+    MiverelAuthTypeChap.Chap => AuthType.Chap,
+    _ => AuthType.None,
   };
 
   private SectorSize ConvertBlockSize(BlockSize blockSize)
   {
     switch (blockSize)
     {
-      case BlockSize.Bs512:
-        return SectorSize.SECTOR_SIZE_512;
-      case BlockSize.Bs4096:
-        return SectorSize.SECTOR_SIZE_4096;
+      case BlockSize.Size512:
+        return SectorSize.Size512;
+      case BlockSize.Size4096:
+        return SectorSize.Size4096;
       // Unknown block sizes fall back to 512-byte sectors.
       default:
-        return SectorSize.SECTOR_SIZE_512;
+        return SectorSize.Size512;
     }
   }
 
@@ -2278,12 +2283,12 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
     throw new MiveRelClientException(errorMessage);
   }
 
-  private MiveRel.sylerix.swapi.HaChannelType MapChannelType(HaChannelType channelType)
+  private sylerix.swapi.HaChannelType MapChannelType(HaChannelType channelType)
   {
     return channelType switch
     {
-      HaChannelType.Data => MiveRel.sylerix.swapi.HaChannelType.Data,
-      HaChannelType.Heartbeat => MiveRel.sylerix.swapi.HaChannelType.Heartbeat,
+      HaChannelType.Sync => sylerix.swapi.HaChannelType.Sync,
+      HaChannelType.Heartbeat => sylerix.swapi.HaChannelType.Heartbeat,
       _ => throw new NotSupportedException("Not supported channel type")
     };
   }

@@ -2,13 +2,12 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using MiveRel.Service.Client.Common;
 using MiveRel.Service.Client.Common.Types;
-using MiveRel.Service.Client.Common.Types.ViServ;
-using MiveRel.Service.Client.SYLERIX.Types;
 using sylerix;
-using sylerix.swapi;
+using static sylerix.swapi;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using LogLevel = Microsoft.Extensions.Logging.LogLevel;
 
 namespace MiveRel.Service.Client.SYLERIX;
 
@@ -23,8 +22,8 @@ internal static class MiverelConvertHelper
             ImgDevice d => CreateMiverelDeviceFromImg(d, ip),
             HaDevice d => CreateMiverelDeviceFromHa(d, ip),
             VtlDevice d => CreateMiverelVtlDevice(d),
-            _ when sylerixDevice.type == DeviceType.T_VTL => CreateEmptyVtlDeviceFromType(sylerixDevice, ip),
-            _ when sylerixDevice.type == DeviceType.T_HADEVICE => CreateEmptyHaDeviceFromType(sylerixDevice, ip),
+            _ when sylerixDevice.type == DeviceType.VTL => CreateEmptyVtlDeviceFromType(sylerixDevice, ip),
+            _ when sylerixDevice.type == DeviceType.HA => CreateEmptyHaDeviceFromType(sylerixDevice, ip),
             _ => null
         };
     }
@@ -57,12 +56,12 @@ internal static class MiverelConvertHelper
             OwnerStorageIp = ip,
             WaitAutosynch = 0,
             SyncStatus = 1,
-            HaNodeType = MiverelHaNodeType.HA_NOT_HA,
+            HaNodeType = MiverelHaNodeType.Unknown,
             IsHaDevice = false,
             Storage = d.storage,
             MaintenanceMode = false,
-            SyncPriority = MiverelSyncPriority.HA_SYNC_TR_NONE,
-            FailoverType = MiverelFailoverType.FT_AUTO,
+            SyncPriority = MiverelSyncPriority.Unknown,
+            FailoverType = MiverelFailoverType.Unknown,
             Header = d.header
         };
     }
@@ -94,7 +93,7 @@ internal static class MiverelConvertHelper
             HaNodeType = (MiverelHaNodeType)(int)d.nodeType,
             IsHaDevice = true,
             Storage = d.storage,
-            MaintenanceMode = d.maintenanceMode == HaMnModeStatus.HA_MN_MODE_MAINTENANCE,
+            MaintenanceMode = d.maintenanceMode == HaMnModeStatus.On,
             SyncPriority = GetSyncPriority((int)d.syncTrafficShare, d.nodeType),
             FailoverType = (MiverelFailoverType)(int)d.failoverType,
             SyncJournalMode = (SyncJournalMode)(int)d.typeSyncStrategy,
@@ -118,10 +117,10 @@ internal static class MiverelConvertHelper
     /// </summary>
     private static readonly Func<int, HaNodeType, MiverelSyncPriority> GetSyncPriority = 
         (percent, haNodeType) =>
-            haNodeType == HaNodeType.HA_WITNESS ? MiverelSyncPriority.HA_SYNC_TR_WT :
-            percent < 50 ? MiverelSyncPriority.HA_SYNC_TR_NL :
-            percent > 50 ? MiverelSyncPriority.HA_SYNC_TR_H :
-            MiverelSyncPriority.HA_SYNC_TR_EQ;
+            haNodeType == HaNodeType.Witness ? MiverelSyncPriority.Witness :
+            percent < 50 ? MiverelSyncPriority.FasterClientProcessing :
+            percent > 50 ? MiverelSyncPriority.FasterSynchronization :
+            MiverelSyncPriority.Balanced;
 
     private static MiverelVtlDevice CreateMiverelVtlDevice(VtlDevice d)
     {
@@ -196,7 +195,7 @@ internal static class MiverelConvertHelper
     {
         DeviceLUN = d.scsiLun.ToString(),
         SerialId = d.serialId,
-        DeviceType = DeviceType.T_HADEVICE.ToString(),
+        DeviceType = DeviceType.HA.ToString(),
         Parent = d.parent,
         FilePath = d.header,
         DeviceId = d.id,
@@ -270,9 +269,9 @@ internal static class MiverelConvertHelper
                     DiskId = device.DeviceId,
                     ActiveSession = s?.Count() ?? 0,
                     Initiator = s.Key,
-                    Protocol = SessionProtocol.PROTOCOL_ISCSI,
-                    Status = SessionStatus.STATUS_ESTABLISHED,
-                    Type = SessionAndACLType.ST_SESSION,
+                    Protocol = SessionProtocol.ISCSI,
+                    Status = SessionStatus.AllowAll,
+                    Type = SessionAndACLType.Initiator,
                     IsPartnerSession = haPartners.Any(p=>p.target.Equals(s.Key))
                 }).ToList();
 
@@ -287,11 +286,11 @@ internal static class MiverelConvertHelper
                     DiskId = device.DeviceId,
                     ActiveSession = 0,
                     Initiator = r?.sources?.ElementAtOrDefault(0),
-                    Protocol = SessionProtocol.PROTOCOL_ISCSI,
-                    Status = r?.action == AclAction.IP_PERMIT
-                        ? SessionStatus.STATUS_ESTABLISHED
-                        : SessionStatus.STATUS_UNAUTHENTICATED,
-                    Type = SessionAndACLType.ST_ACL,
+                    Protocol = SessionProtocol.ISCSI,
+                    Status = r?.action == AclAction.Allow
+                        ? SessionStatus.AllowAll
+                        : SessionStatus.Deny,
+                    Type = SessionAndACLType.ACL,
                     Targets = r.targets.ToArray(),
                     Sources = r.sources.ToArray(),
                     Destinations = r.destinations.ToArray()
@@ -308,7 +307,7 @@ internal static class MiverelConvertHelper
                     {
                         Ip = $"{x.ip.b1}.{x.ip.b2}.{x.ip.b3}.{x.ip.b4}",
                         Port = (int)x.port,
-                        Type = SyncInterfaceType.SI_HEARTBEAT,
+                        Type = SyncInterfaceType.HEARTBEAT,
                         IsDown = !x.valid,
                         Target = haPartner.target
                     });
@@ -316,7 +315,7 @@ internal static class MiverelConvertHelper
                     {
                         Ip = $"{x.ip.b1}.{x.ip.b2}.{x.ip.b3}.{x.ip.b4}",
                         Port = (int)x.port,
-                        Type = SyncInterfaceType.SI_SYNC,
+                        Type = SyncInterfaceType.SYNC,
                         IsDown = !x.valid,
                         Target = haPartner.target
                     });

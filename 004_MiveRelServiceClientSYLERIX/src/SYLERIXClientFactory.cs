@@ -20,7 +20,7 @@ namespace MiveRel.Service.Client.SYLERIX
             delLogger = null;
             // Unregisters the callback before the delegate is released, so native code stops
             // calling into it.
-            swapi.SetLogger(swapi.LogLevel.LOG_LEVEL_DEBUG, null);
+            swapi.SetLogger(swapi.LogLevel.Debug, null);
         }
 
         public MiveRelSYLERIXClient Create(IMiveRelClientSettings settings)
@@ -43,7 +43,7 @@ namespace MiveRel.Service.Client.SYLERIX
                 logger.LogDebug($"{DateTimeOffset.FromUnixTimeMilliseconds(time_ms).DateTime.ToLocalTime()} {source}: {message}");
             };
 
-            swapi.SetLogger(swapi.LogLevel.LOG_LEVEL_DEBUG, delLogger);
+            swapi.SetLogger(swapi.LogLevel.Debug, delLogger);
         }
     }
 }
