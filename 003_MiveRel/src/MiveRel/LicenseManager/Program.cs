@@ -9,6 +9,7 @@ using StarStack.Platform.InterfaceProvider.LicenseManager;
 using StarStack.Platform.Plugin.LicenseManager;
 using System;
 using System.Linq;
+using StarStack;
 
 namespace MiveRel.LicenseManager
 {
