@@ -513,7 +513,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
 
       using (var miverelServer = GetServer(Ip, Port, Login, _password))
       {
-        // None disables the journal; other modes are cast straight to the server strategy enum, so
+        // RAM keeps the journal in memory; other modes are cast straight to the server strategy enum, so
         // their numeric values must match; paths must not be null.
         miverelServer.ModifySettingsSyncJournal(device, mode == SyncJournalMode.RAM ? TypeSyncJournal.Ram : TypeSyncJournal.File, (TypeSyncStrategy)mode, paths, (uint)paths.Length);
       }
