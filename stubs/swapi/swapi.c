@@ -232,6 +232,24 @@ static Partner *partner(Dev *d, const char *target)
 	for (int i = 0; d && i < d->npart; i++) if (target && !strcmp(d->part[i].target, target)) return &d->part[i];
 	return NULL;
 }
+static Tape *tape(Dev *d, const char *barcode, int slot)
+{
+	for (int i = 0; i < d->ntape; i++)
+		if (empty(barcode) ? (slot >= 0 && d->tape[i].slot == slot) : !strcmp(d->tape[i].barcode, barcode)) return &d->tape[i];
+	return NULL;
+}
+static int freeSlot(Dev *d)
+{
+	const Pattern *p = &patterns[d->pattern];
+	for (int s = p->drives; s < p->drives + p->storage; s++) if (!tape(d, NULL, s)) return s;
+	return -1;
+}
+static int freeSlots(Dev *d)
+{
+	const Pattern *p = &patterns[d->pattern]; int k = 0;
+	for (int s = p->drives; s < p->drives + p->storage; s++) if (!tape(d, NULL, s)) k++;
+	return k;
+}
 static void dropDev(Node *n, Dev *d)
 {
 	for (int i = 0; i < n->ndev; i++)
@@ -300,10 +318,8 @@ static void *deviceRecord(Node *n, Dev *d)
 			s->dedupRatio = S("1.0"); s->writeProtected = t->wp; s->path = S(t->path);
 		}
 	}
-	int used = 0;
-	for (int i = 0; i < d->ntape; i++) if (d->tape[i].slot >= p->drives && d->tape[i].slot < p->drives + p->storage) used++;
 	r.driveType = p->gen; r.slotstrans = p->trans; r.slotsdrive = p->drives; r.slotsimpexp = p->impexp;
-	r.slotsstorage = p->storage; r.slotsavailable = p->storage - used; r.tapesfree = p->storage - used;
+	r.slotsstorage = p->storage; r.slotsavailable = r.tapesfree = freeSlots(d);
 	r.offlineshelf = arr(shelf, nshelf); r.tapesinfo = arr(slots, nslot);
 	r.awskey = S(""); r.awsregion = S(""); r.awssecretkey = S(""); r.awsbucket = S(""); r.serviceurl = S("");
 	r.replicationtarget = -1; r.tapespath = S(d->tapesDir);
@@ -697,6 +713,7 @@ static void setAcl(Acl *a, const char *name, char **src, uint32_t ns, char **dst
 	cp(a->name, name); a->src = dupv(src, ns); a->nsrc = ns; a->dst = dupv(dst, nd); a->ndst = nd;
 	a->tgt = dupv(tg, nt); a->ntgt = nt; a->action = action;
 }
+static void freeAcl(Acl *a) { freev(a->src, a->nsrc); freev(a->dst, a->ndst); freev(a->tgt, a->ntgt); free(a); }
 static int aclIndex(Node *n, int scope, const char *id)
 {
 	for (int i = 0; i < n->nacl[scope]; i++) if (id && !strcmp(n->acl[scope][i]->id, id)) return i;
@@ -756,15 +773,14 @@ API int SwRemoveAclRecord(void *h, const char *id, int scope)
 	ENTER; SCOPE;
 	int i = aclIndex(n, scope, id);
 	if (i < 0) return fail("ACL record '%s' not found", id ? id : "");
-	Acl *a = unplace(n, scope, i);
-	setAcl(a, "", NULL, 0, NULL, 0, 0, NULL, 0); freev(a->src, 0); freev(a->dst, 0); freev(a->tgt, 0); free(a);
+	freeAcl(unplace(n, scope, i));
 	return ok();
 }
 
 API int SwClearAclRecords(void *h, int scope)
 {
 	ENTER; SCOPE;
-	while (n->nacl[scope]) { Acl *a = unplace(n, scope, 0); freev(a->src, a->nsrc); freev(a->dst, a->ndst); freev(a->tgt, a->ntgt); free(a); }
+	while (n->nacl[scope]) freeAcl(unplace(n, scope, 0));
 	return ok();
 }
 
@@ -1056,24 +1072,12 @@ static Dev *vtlDev(Node *n, const char *name, int *rc)
 	return *rc ? NULL : d;
 }
 #define VTLDEV(name) int rc; Dev *d = vtlDev(n, name, &rc); if (!d) return rc
-static Tape *tape(Dev *d, const char *barcode, int slot)
-{
-	for (int i = 0; i < d->ntape; i++)
-		if (empty(barcode) ? (slot >= 0 && d->tape[i].slot == slot) : !strcmp(d->tape[i].barcode, barcode)) return &d->tape[i];
-	return NULL;
-}
-static int freeSlot(Dev *d)
-{
-	const Pattern *p = &patterns[d->pattern];
-	for (int s = p->drives; s < p->drives + p->storage; s++) if (!tape(d, NULL, s)) return s;
-	return -1;
-}
 static Tape *newTape(Dev *d, const char *prefix, int type, const char *location, uint64_t maxMb, int slot)
 {
 	if (d->ntape >= MAXTAPE) return NULL;
 	Tape *t = &d->tape[d->ntape];
 	do snprintf(t->barcode, sizeof t->barcode, "%s%04d", empty(prefix) ? "TAPE" : prefix, ++d->nextBarcode);
-	while (tape(d, t->barcode, -1) != t && tape(d, t->barcode, -1));
+	while (tape(d, t->barcode, -1));
 	char fn[STR], local[STR]; snprintf(fn, STR, "%s.tape", t->barcode); joinp(t->path, empty(location) ? d->tapesDir : location, fn);
 	mapp(t->path, local);
 	int fd = empty(location) || !mkdirs(location) ? open(local, O_CREAT | O_WRONLY, 0644) : -1;
@@ -1117,8 +1121,7 @@ API int SwCreateVtlTape(void *h, const char *device, int type, const char *barco
 	(void)partSizeMb; (void)unlimited;
 	ENTER;
 	VTLDEV(device);
-	const Pattern *p = &patterns[d->pattern]; int free_ = 0;
-	for (int s = p->drives; s < p->drives + p->storage; s++) if (!tape(d, NULL, s)) free_++;
+	int free_ = freeSlots(d);
 	if (count < 1) return fail("Tape count must be at least 1");
 	if (count > free_) return fail("Library '%s' has %d free slots, %d tapes asked", d->name, free_, count);
 	for (int i = 0; i < count; i++)
