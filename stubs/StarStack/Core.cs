@@ -83,7 +83,7 @@ namespace StarStack.Core
 
         static void WaitForStop()
         {
-            using var stop = new ManualResetEventSlim();
+            var stop = new ManualResetEventSlim();
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
             new Thread(() => { while (Console.In.ReadLine() != null) { } stop.Set(); }) { IsBackground = true }.Start();
             Console.WriteLine("Running; Ctrl+C or the end of input stops it.");
