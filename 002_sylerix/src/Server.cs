@@ -344,7 +344,8 @@ namespace sylerix
         {
             ulong total;
             ulong free;
-            swapi.GetDiskSize(handle, path, out total, out free);
+            var err = swapi.GetDiskSize(handle, path, out total, out free);
+            ProcessError(err);
 
             return new swapi.DiskSize() { total = total, free = free };
         }

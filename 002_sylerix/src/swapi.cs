@@ -519,6 +519,11 @@ namespace sylerix
 			{
 				return GetArray<OfflineTapeInfo>();
 			}
+
+			protected override Array Items()
+			{
+				return GetArray();
+			}
 		}
 
 		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
@@ -830,6 +835,11 @@ namespace sylerix
 			public LsfsActionsItem[] GetArray()
 			{
 				return GetArray<LsfsActionsItem>();
+			}
+
+			protected override Array Items()
+			{
+				return GetArray();
 			}
 		}
 
@@ -1163,6 +1173,11 @@ namespace sylerix
 			{
 				return GetArray<HaPartPriosItem>();
 			}
+
+			protected override Array Items()
+			{
+				return GetArray();
+			}
 		}
 
 		[StructLayout(LayoutKind.Sequential)]
@@ -1178,6 +1193,11 @@ namespace sylerix
 			public HaPartTypesItem[] GetArray()
 			{
 				return GetArray<HaPartTypesItem>();
+			}
+
+			protected override Array Items()
+			{
+				return GetArray();
 			}
 		}
 
@@ -1207,6 +1227,11 @@ namespace sylerix
 			{
 				return GetArray<HaPartChannelsItem>();
 			}
+
+			protected override Array Items()
+			{
+				return GetArray();
+			}
 		}
 
 		[StructLayout(LayoutKind.Sequential)]
@@ -1222,6 +1247,11 @@ namespace sylerix
 			public HaPartAuthTypesItem[] GetArray()
 			{
 				return GetArray<HaPartAuthTypesItem>();
+			}
+
+			protected override Array Items()
+			{
+				return GetArray();
 			}
 		}
 
@@ -1290,6 +1320,11 @@ namespace sylerix
 			{
 				return GetArray<HaTypeSyncJournalItem>();
 			}
+
+			protected override Array Items()
+			{
+				return GetArray();
+			}
 		}
 
 		[StructLayout(LayoutKind.Sequential)]
@@ -1305,6 +1340,11 @@ namespace sylerix
 			public HaTypeSyncStrategyItem[] GetArray()
 			{
 				return GetArray<HaTypeSyncStrategyItem>();
+			}
+
+			protected override Array Items()
+			{
+				return GetArray();
 			}
 		}
 
@@ -1565,14 +1605,15 @@ namespace sylerix
 			}
 
 			/// <summary>
-			/// Releases only the targets list. The sources and destinations lists in AclRule are
-			/// released by AclRule.Dispose, which this override replaces.
+			/// Releases the targets list, then the sources and destinations lists through
+			/// AclRule.Dispose.
 			/// </summary>
 			public override void Dispose(bool disposing)
 			{
 				lock (this)
 				{
 					_targets.Dispose(disposing);
+					base.Dispose(disposing);
 				}
 			}
 		}
@@ -1697,16 +1738,30 @@ namespace sylerix
 				}
 			}
 
+			/// <summary>
+			/// The records of the list, converted first if need be. A list class that knows its
+			/// record type converts at that type here; a plain NativeArray is read by its caller,
+			/// at the type the native call fills in, before it is disposed.
+			/// </summary>
+			protected virtual Array Items()
+			{
+				return GetArray<NativeObject>();
+			}
+
 			public override void Dispose(bool disposing)
 			{
 				lock (this)
 				{
 					if (ptr == IntPtr.Zero) return;
 
-					// Converts any unconverted native block before releasing it. Each element's
-					// own nested lists are then disposed before the handle is freed.
-					foreach (var p in GetArray<NativeObject>())
-						p.Dispose(disposing);
+					// Converts any unconverted native block before releasing it. On Dispose each
+					// record's own nested lists are then disposed before the handle is freed; the
+					// finalizer leaves them to each record's own finalizer, as a caller may still
+					// hold and read the records.
+					var items = Items();
+					if (disposing)
+						foreach (var p in items)
+							(p as NativeObject)?.Dispose(disposing);
 
 					GCHandle.FromIntPtr(ptr).Free();
 					ptr = IntPtr.Zero;
@@ -1853,11 +1908,13 @@ namespace sylerix
 				{
 					if (ptr == IntPtr.Zero) return;
 
-					// Every device is disposed so that the nested lists of VTL, LSFS and other
-					// device types are released as well.
+					// On Dispose every device is disposed so that the nested lists of VTL, LSFS and
+					// other device types are released as well; the finalizer leaves that to each
+					// device's own finalizer, as a caller may still hold and read the devices.
 					var devs = GetArray();
-					foreach (var dev in devs)
-						dev.Dispose(disposing);
+					if (disposing)
+						foreach (var dev in devs)
+							dev.Dispose(disposing);
 
 					GCHandle.FromIntPtr(ptr).Free();
 					ptr = IntPtr.Zero;

@@ -27,7 +27,10 @@ public class ServerTests
         server.OrderAclRecord(b.id, swapi.AclScope.Mgmt);
         server.UpdateAclRecord(b.id, swapi.AclScope.Mgmt, "b2", ["127.0.0.3"], [], swapi.AclAction.Allow, []);
         Assert.Equal(["a", "b2"], server.ACLRecordsMgmt.Select(r => r.name));
-        Assert.Equal(["iqn.t"], Assert.Single(server.ACLRecordsIscsi).targets);
+        var iscsi = Assert.Single(server.ACLRecordsIscsi);
+        Assert.Equal(["iqn.t"], iscsi.targets);
+        iscsi.Dispose();
+        Assert.Empty(iscsi.sources);
 
         server.RemoveAclRecord(b.id, swapi.AclScope.Mgmt);
         Assert.Throws<Exception>(() => server.RemoveAclRecord(b.id, swapi.AclScope.Mgmt));
@@ -44,6 +47,7 @@ public class ServerTests
         var device = server.CreateImageFileDevice(1024 * 1024, "listed", folder);
         Assert.Equal(["listed.img"], server.ListDir(folder).Select(i => i.name));
         Assert.True(server.GetDiskSize(folder).total > 0);
+        Assert.Contains("No volume", Assert.Throws<Exception>(() => server.GetDiskSize("nowhere")).Message);
         Assert.Equal(folder, server.GetDiskProps(folder).path);
 
         server.RemoveDevice(device.name);
@@ -63,6 +67,16 @@ public class ServerTests
         var device = server.CreateImageFileDevice(2 * 1024 * 1024, "facts", Folder("facts"));
         var target = server.CreateTarget("facts");
         server.AttachDevice(target.alias, device.name);
+        server.CreateVtlDevice("IBM_TS03584_LTO7.vtlp", "factsvtl", Folder("facts"), true);
+        var targets = server.Targets;
+        var devices = server.Devices;
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        Assert.Equal(["facts"], Assert.Single(targets, t => t.alias == "facts").devices);
+        Assert.Equal(40, devices.OfType<swapi.VtlDevice>().Single(d => d.name == "factsvtl").tapesinfo.Length);
+        var actions = new swapi.LsfsActions();
+        Assert.Empty(actions.GetArray());
+        actions.Dispose();
         Assert.Equal("2097152", server.GetDeviceParam("facts", "size"));
         Assert.Equal(target.name, server.GetDeviceParam("facts", "target"));
         Assert.Empty(server.GetTargetSessions(target.name));
@@ -73,5 +87,6 @@ public class ServerTests
         Assert.Contains("has devices", Assert.Throws<Exception>(() => server.RemoveTarget(target.name)).Message);
         server.RemoveTarget(target.name, true);
         server.RemoveDevice("facts", true);
+        server.RemoveDevice("factsvtl", true);
     }
 }
