@@ -338,8 +338,8 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       {
         _logger.LogDebug($"Remove target {targetAlias} (remove data from disk: {removeDataFromDisk})...");
         var targets = GetMiverelTargets();
-        // The existence check is case-sensitive, but the loop below matches case-insensitively, so
-        // every target differing only in case is also removed.
+        // The existence check and the loop below both match the alias case-sensitively, so a
+        // target whose alias differs only in case is left alone.
         if (!targets.Any(s => s.Alias.Equals(targetAlias)))
         {
           _logger.LogInformation($"{nameof(MiveRelSYLERIXClient)}::{nameof(RemoveStorage)} method failed. Target with name '{targetAlias}' not found");
@@ -348,7 +348,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
 
         foreach (var item in targets)
         {
-          if (item.Alias.Equals(targetAlias, StringComparison.CurrentCultureIgnoreCase))
+          if (item.Alias.Equals(targetAlias))
           {
 			 var device = item.Device; 
 			 
@@ -391,8 +391,8 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
   }
 
   /// <summary>
-  /// Errors during removal are logged and swallowed; the method still returns true, and it returns
-  /// false only when the device is missing.
+  /// Errors during removal are logged and raised; it returns false only when the device is
+  /// missing.
   /// </summary>
   public bool RemoveDevice(string deviceName, bool completely = true)
   {
@@ -419,6 +419,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
         catch (Exception ex)
         {
           LogErrorMessage(ex, nameof(RemoveDevice));
+          throw;
         }
       }
       LogResults("success", start, nameof(RemoveDevice));
@@ -1088,8 +1089,8 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
         }
 
         var patterns = miverelServer.ListVtlPatterns();
-        // A null pattern list passes this check and fails at the lookup below.
-        if (patterns?.patterns?.Length == 0)
+        // A null or empty pattern list is refused here.
+        if ((patterns?.patterns?.Length ?? 0) == 0)
         {
           throw new Exception("[VTL]: patterns list is empty");
         }
@@ -1102,12 +1103,12 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
         }
 
         var vtlDevice = miverelServer.CreateVtlDevice(vtlPattern, createVTLParams.DeviceName, createVTLParams.VolumeLocation, createVTLParams.FillStorageSlotsWithEmptyTapes);
-        miverelServer.AttachDevice(target.alias, vtlDevice.name);
-
         if (vtlDevice == null)
         {
           throw new Exception("[VTL]: device '" + createVTLParams.DeviceName + "' not created");
         }
+
+        miverelServer.AttachDevice(target.alias, vtlDevice.name);
 
         return (MiverelVtlDevice)MiverelConvertHelper.GetMiverelDevice(vtlDevice, Ip, _logger);
       }
@@ -1724,6 +1725,12 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
     }// end if is ImgDevice
     else if (device is HaDevice)
     {
+      var failoverStrategy = (device as HaDevice).failoverType;
+      // The check runs before any sync partner is added, so a refused witness leaves the device as
+      // it was.
+      if (failoverStrategy != HaFailoverType.NodeMajority && !noWitness)
+        throw new Exception("Only NodeMajority strategy for add witness partner");
+
       foreach (var partner in haSyncPartners)
       {
         var storageNodePartner = partnersNodes.FirstOrDefault(p => p.TargetName == partner.target);
@@ -1753,12 +1760,6 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
           sylerixSyncJournalMode,
           _partner);
       }
-
-      var failoverStrategy = (device as HaDevice).failoverType;
-      // The check runs after the sync partners were already added, so a refused witness leaves
-      // those partners in place.
-      if (failoverStrategy != HaFailoverType.NodeMajority && !noWitness)
-        throw new Exception("Only NodeMajority strategy for add witness partner");
     } // end if is HaDevice
 
     // The witness is added last, after the sync channels are up.

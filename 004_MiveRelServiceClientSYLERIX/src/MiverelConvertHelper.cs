@@ -276,8 +276,8 @@ internal static class MiverelConvertHelper
                 }).ToList();
 
             // ACL records are kept only when they name this target and none of their sources is an
-            // HA partner's target. Sources, targets and destinations are copied with ToArray, so a
-            // kept record with null sources or destinations throws.
+            // HA partner's target. Sources, targets and destinations are copied with ToArray; an
+            // absent native list reads as an empty array, never null.
             result.SessionAndACLs.AddRange(miverelServer.ACLRecordsIscsi
                 .Where(r => r.targets?.Contains(target.name) == true && IsPartners(haPartners?.Select(p => p.target), r?.sources) == false)
                 .Select(r => new SessionAndACL
@@ -382,8 +382,8 @@ internal static class MiverelConvertHelper
                 {
                     result.Partners = header.Partners;
                 }
-                // header can be null when parsing fails. When SerialId is empty, that null is
-                // dereferenced here.
+                // When parsing fails, Parse returns a header with an empty SerialId and no
+                // partners, never null.
                 if (string.IsNullOrEmpty(result.Device.SerialId)) {
                     result.Device.SerialId = header.SerialId;
                 }

@@ -101,6 +101,14 @@ public class DiskTests
         Assert.Throws<NotSupportedException>(() => client.RemoveDeviceFolders([], "plain"));
         Assert.Contains("does not have a device", Assert.Throws<Exception>(() => client.RemoveStorage("plain", false)).Message);
         Assert.DoesNotContain(client.GetTargets(), t => t.Alias == "plain");
+
+        AddDisk("twin");
+        using (var server = Server(Ip))
+            server.AttachDevice(server.CreateTarget("Twin", "iqn.2008-08.com.miverelsoftware:other-twin").alias,
+                server.CreateImageFileDevice(1024 * 1024, "Twin", Folder("disks")).name);
+        Assert.True(client.RemoveStorage("twin", true));
+        Assert.Equal(["Twin"], client.GetTargets().Select(t => t.Alias).Where(a => a.Equals("twin", StringComparison.OrdinalIgnoreCase)));
+        client.RemoveStorage("Twin", true);
     }
 
     [Fact]
