@@ -1,5 +1,5 @@
 // Stand-in for the StarStack platform: the configuration, security and identity types that
-// 003's LicenseManager program uses, and no more.
+// the LicenseManager program uses, and no more.
 using System;
 using System.Collections.Generic;
 using StarStack.Common.Configuration;

@@ -7,7 +7,7 @@ public class LicenseManagerTests
     static Process Start()
     {
         var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
-        var dll = Path.Combine(bin.Parent.Parent.Parent.Parent.Parent.FullName, "003_MiveRel", "bin", bin.Parent.Name, bin.Name, "MiveRel.LicenseManager.dll");
+        var dll = Path.Combine(bin.Parent.Parent.Parent.Parent.Parent.FullName, "MiveRel.LicenseManager", "bin", bin.Parent.Name, bin.Name, "MiveRel.LicenseManager.dll");
         var info = new ProcessStartInfo("dotnet", [dll]) { RedirectStandardInput = true, RedirectStandardOutput = true };
         return Process.Start(info);
     }
