@@ -7,7 +7,7 @@ namespace MiveRel.Service.Client.SYLERIX;
 internal class HeaderParser
 {
     const string HeadersFolder = "/opt/miverel/miverel-virtual-san/drive_c/miverel";
-    private const string lunprefix = "iqn.2008-08.com.miverelsoftware:";
+    private const string IqnPrefix = "iqn.2008-08.com.miverelsoftware:";
 
     public static HeaderInfo Parse(string header, string alias, ILogger logger)
     {
@@ -32,7 +32,7 @@ internal class HeaderParser
                 string? iqn = mivereltarget.Attribute("name")?.Value;
                 // Only nodes whose name starts with the vendor prefix become partners. Others are
                 // skipped.
-                if (!string.IsNullOrEmpty(iqn) && iqn.StartsWith(lunprefix))
+                if (!string.IsNullOrEmpty(iqn) && iqn.StartsWith(IqnPrefix))
                 {
                     logger.LogInformation("Add partner from header [IQN: " + iqn + "]");
                     info.Partners.Add(CreateMiverelTarget(iqn, alias, info.SerialId));

@@ -194,13 +194,13 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
           LicenseID = (int)(miverelServer.License?.id ?? 0),
 		  LicenseType = (LicenseTypeEnum)( miverelServer.License?.type ?? 0),
 		  LicenseTypeNumber = ((int) (miverelServer.License?.type ?? 0)),
-          LicensedPlugins = MiveRel.Service.Client.Common.CollectionHelper.IEnumerableToString(miverelServer.License?.plugins, " "),
+          LicensedPlugins = CollectionHelper.IEnumerableToString(miverelServer.License?.plugins, " "),
           MachineID = miverelServer.License?.machineId,
           MaxStorageCapacityBytes = (long)(miverelServer.License?.maxStorageMB ?? 0) * BytesInMb,
           ProductName = $"v{miverelServer.VersionInfo.version} (Build {miverelServer.VersionInfo.build})",
           Organization = miverelServer.License?.org,
           ServersPerLicense = miverelServer.License?.servers ?? 0,
-          UnlimitedPlugins = MiveRel.Service.Client.Common.CollectionHelper.IEnumerableToString(miverelServer.License?.pluginsUnlim, " "),
+          UnlimitedPlugins = CollectionHelper.IEnumerableToString(miverelServer.License?.pluginsUnlim, " "),
           UserName = miverelServer.License?.org,
           ExpirationDate = ConvertExpirationDate(miverelServer.License?.expDate),
           SpdkNvmfAllowed = miverelServer.License?.webSpdkNvmf ?? false,
@@ -594,7 +594,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
     bool majorityFailoverStrategy = false)
   {
     // Cache size arrives in MB and the server expects bytes, e.g. 128 MB becomes 134217728.
-    var cacheSizeBytes = cacheSizeMb * new decimal(1024) * new decimal(1024);
+    var cacheSizeBytes = cacheSizeMb * BytesInMb;
     _logger.LogDebug($"Create disk '{diskName}', path: '{path}', Size: {diskSizeBytes}, blockSize: '{blockSize}', " +
             $"cacheMode: '{cacheMode}', cacheSizeMb: {cacheSizeMb}, partnersCount: {targetStorageNodes.Count()}");
 
@@ -606,7 +606,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
     if (nodeCount == 1)  // Create device on single node
     {
       var storageNode = targetStorageNodes.First();
-      var deviceConnectionConfig = this.ExecuteMiverelCommand(storageNode, server =>
+      return this.ExecuteMiverelCommand(storageNode, server =>
       {
         return CreateSimpleDisk(
           server,
@@ -619,7 +619,6 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
           blockSize
           );
       });
-      return deviceConnectionConfig;
     }
     else if (nodeCount == 2 || nodeCount == 3)  // Create HA device on 2 or 3 nodes
     {
@@ -629,7 +628,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       var mainNode = nodes.First();
       var partnersNodes = nodes.Skip(1).ToArray();
 
-      var deviceConnectionConfig = this.ExecuteMiverelCommand(mainNode, server =>
+      return this.ExecuteMiverelCommand(mainNode, server =>
       {
         return CreateHaDisk(
           server,
@@ -644,7 +643,6 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
           majorityFailoverStrategy
           );
       });
-      return deviceConnectionConfig;
     }
 
     throw new NotSupportedException();
@@ -687,13 +685,11 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
 
             miverelStoragePool = GetOtherDisksInfo(miverelServer, miverelStoragePool);
 
-            var nodeSpaceInfo = new NodeSpaceInfo
+            return new NodeSpaceInfo
             {
               AvailableCacheSizeMb0 = availableCacheMemory,
               StoragePool = miverelStoragePool
             };
-
-            return nodeSpaceInfo;
           }
           catch (Exception ex)
           {
@@ -1162,35 +1158,35 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
 
       using (var miverelServer = GetServer(Ip, Port, Login, _password, longOperation: true))
       {
-        TapeType ttype = TapeType.Undefined;
+        TapeType tapeType = TapeType.Undefined;
         switch (tape.LTOGeneration)
         {
           case VTLTapeType.LTO1:
-            ttype = TapeType.LTO1;
+            tapeType = TapeType.LTO1;
             break;
           case VTLTapeType.LTO2:
-            ttype = TapeType.LTO2;
+            tapeType = TapeType.LTO2;
             break;
           case VTLTapeType.LTO3:
-            ttype = TapeType.LTO3;
+            tapeType = TapeType.LTO3;
             break;
           case VTLTapeType.LTO4:
-            ttype = TapeType.LTO4;
+            tapeType = TapeType.LTO4;
             break;
           case VTLTapeType.LTO5:
-            ttype = TapeType.LTO5;
+            tapeType = TapeType.LTO5;
             break;
           case VTLTapeType.LTO6:
-            ttype = TapeType.LTO6;
+            tapeType = TapeType.LTO6;
             break;
           case VTLTapeType.LTO7:
-            ttype = TapeType.LTO7;
+            tapeType = TapeType.LTO7;
             break;
           case VTLTapeType.LTO8:
-            ttype = TapeType.LTO8;
+            tapeType = TapeType.LTO8;
             break;
           default:
-            ttype = TapeType.Undefined;
+            tapeType = TapeType.Undefined;
             break;
         }
 
@@ -1200,7 +1196,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
 
         var barcode = tape.BarcodePrefix;
 
-        miverelServer.CreateVtlTape(vtlDeviceName, ttype, barcode, tape.Location, tape.NumberOfTapes, MaxTapeSizeMbytes, PartSizeMbytes, unlimited: false);
+        miverelServer.CreateVtlTape(vtlDeviceName, tapeType, barcode, tape.Location, tape.NumberOfTapes, MaxTapeSizeMbytes, PartSizeMbytes, unlimited: false);
         _logger.LogInformation($"[VTL]: Tape '{(!string.IsNullOrEmpty(barcode) ? barcode : "custom barcode")}' for device '{vtlDeviceName}' successfully added");
       }
     }
@@ -1483,7 +1479,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       // Timeouts are configured in seconds and passed in milliseconds; longOperation swaps the
       // receive timeout for the long-running one, e.g. 600 s becomes 600000 ms, while the send
       // timeout stays the same.
-      return new Server(address, login, password, (uint)_sendTimeoutInSec * 1000, (uint)(longOperation ? _longRunningOperationTimeoutInSec : _receiveTimeoutInSec) * 1000);
+      return new Server(address, login, password, _sendTimeoutInSec * 1000, (longOperation ? _longRunningOperationTimeoutInSec : _receiveTimeoutInSec) * 1000);
     }
     catch (Exception ex)
     {
@@ -1615,7 +1611,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
     decimal diskSizeBytes,
     MiverelStorageNodeParam storageNode,
     CacheMode cacheMode,
-    decimal cahceSize,
+    decimal cacheSizeBytes,
     BlockSize blockSize)
   {
     var cm = ConvertCacheMode(cacheMode);
@@ -1627,7 +1623,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       path,
       sectorSize,
       cm,
-      (ulong)cahceSize,
+      (ulong)cacheSizeBytes,
       null);
 
     var target = miverelServer.CreateTarget(diskName, null);
@@ -1735,10 +1731,10 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       {
         var storageNodePartner = partnersNodes.FirstOrDefault(p => p.TargetName == partner.target);
         // Partners are matched by address to reuse the parameters built by FillPartnersInfo.
-        var _partner = partnersInfo.FirstOrDefault(x => x.addr == partner.addr);
+        var partnerParams = partnersInfo.FirstOrDefault(x => x.addr == partner.addr);
 
         /* Partners HB channels */
-        _partner.channels = string.Join(",", BuildPartnersConnection(
+        partnerParams.channels = string.Join(",", BuildPartnersConnection(
           mainTargetAlias,
           true,
           storageNodePartner).Select(c => c.channels));
@@ -1758,7 +1754,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
           partnersChannels.ToArray(),
           [],
           sylerixSyncJournalMode,
-          _partner);
+          partnerParams);
       }
     } // end if is HaDevice
 
@@ -1770,13 +1766,13 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       syncWaitTask.Wait();
       _logger.LogInformation($"Waiting for partner node synchronization of device '{device.name}' was completed. [Successfully: {!syncWaitTask.IsCanceled}]");
 
-      var witnessPartners = partnersNodes.FirstOrDefault(p => p.Witness);
+      var witnessNode = partnersNodes.FirstOrDefault(p => p.Witness);
       var witnessInfo = partnersInfo.FirstOrDefault(x => x.type == HaNodeType.Witness);
 
       var witness = BuildPartnersConnection(
         mainTargetAlias,
         false,
-        witnessPartners);
+        witnessNode);
 
       miverelServer.AddHaPartner(
         device.name,
@@ -1799,15 +1795,15 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
     // Runs on a connection to the main node; the device is looked up by id, not by name.
     return ExecuteMiverelCommandWithResult(mainNode, server =>
     {
-      var img_dev = server.Devices.FirstOrDefault(x => x.id.Equals(diskId));
-      if (img_dev is null)
+      var imgDevice = server.Devices.FirstOrDefault(x => x.id.Equals(diskId));
+      if (imgDevice is null)
       {
         throw new Exception("Device not found");
       }
 
       var haDevice = AddPartner(
         server,
-        img_dev,
+        imgDevice,
         mainNode,
         partnersNodes,
         majorityFailoverStrategy);
@@ -1869,7 +1865,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
     MiverelStorageNodeParam mainNode,
     MiverelStorageNodeParam[] partnersNodes,
     CacheMode cacheMode,
-    decimal cahceSize,
+    decimal cacheSizeBytes,
     BlockSize blockSize,
     SyncJournalMode syncJournalMode,
     bool majorityFailoverStrategy = false)
@@ -1878,7 +1874,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
     var sectorSize = ConvertBlockSize(blockSize);
     var sylerixSyncJournalMode = ConvertSyncJournalMode(syncJournalMode, mainNode.SyncJournalPath);
     var diskDevice = miverelServer.CreateImageFileDevice(
-      (ulong)diskSizeBytes, diskName, mainNode.Path, sectorSize, cm, (ulong)cahceSize, null);
+      (ulong)diskSizeBytes, diskName, mainNode.Path, sectorSize, cm, (ulong)cacheSizeBytes, null);
 
     // Any witness node forces node-majority failover; otherwise majority is used only when
     // requested.
@@ -1918,13 +1914,13 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       validChannels.Wait();
 
       _logger.LogInformation($"Add Witness Node.");
-      var witnessPartners = partnersNodes.FirstOrDefault(p => p.Witness);
+      var witnessNode = partnersNodes.FirstOrDefault(p => p.Witness);
       var witnessInfo = partnersInfo.FirstOrDefault(x => x.type == HaNodeType.Witness);
 
       var witness = BuildPartnersConnection(
         diskName,
         false,
-        witnessPartners);
+        witnessNode);
 
       miverelServer.AddHaPartner(
         haDevice.name,
@@ -2029,7 +2025,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
   {
     // The token passed to Task.Run only prevents the start; inside the loop it is checked by
     // polling IsCancellationRequested, so the task ends as completed, not canceled.
-    var waitSyncCanceletion = new CancellationTokenSource(TimeSpan.FromMinutes(10));
+    var waitSyncCancellation = new CancellationTokenSource(TimeSpan.FromMinutes(10));
     return Task.Run(async () =>
     {
       // When waiting is off the task returns at once, with only a warning logged.
@@ -2039,7 +2035,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
         return;
       }
 
-      var parthetsSyncSuccess = false;
+      var partnersSyncSuccess = false;
       HaPartner[] haPartners;
       do
       {
@@ -2047,20 +2043,20 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
 
         // Witness partners are excluded because only data partners report synchronization; with no
         // data partners All returns true and the wait ends after the first poll.
-        parthetsSyncSuccess = haPartners
+        partnersSyncSuccess = haPartners
           .Where(x => x.type != HaNodeType.Witness)
           .All(p => p.syncStatus == HaSyncStatus.Synchronized);
 
 
         // The delay runs even after success, so every call takes at least one second.
         await Task.Delay(TimeSpan.FromSeconds(1));
-      } while (!parthetsSyncSuccess && !waitSyncCanceletion.IsCancellationRequested);
+      } while (!partnersSyncSuccess && !waitSyncCancellation.IsCancellationRequested);
 
-      if (waitSyncCanceletion.IsCancellationRequested && !parthetsSyncSuccess)
+      if (waitSyncCancellation.IsCancellationRequested && !partnersSyncSuccess)
       {
         _logger.LogWarning($"WaitSynchronizedPartners timeout");
       }
-    }, waitSyncCanceletion.Token);
+    }, waitSyncCancellation.Token);
   }
 
   /// <summary>
@@ -2069,7 +2065,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
   /// </summary>
   private Task WaitChannels(Server miverelServer, string haName, Func<HaPartner, bool> predicate)
   {
-    var waitSyncCanceletion = new CancellationTokenSource(TimeSpan.FromMinutes(10));
+    var waitSyncCancellation = new CancellationTokenSource(TimeSpan.FromMinutes(10));
     return Task.Run(async () =>
     {
       var syncChannelSuccess = false;
@@ -2087,13 +2083,13 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
         {
           await Task.Delay(TimeSpan.FromSeconds(1));
         }
-      } while (!syncChannelSuccess && !waitSyncCanceletion.IsCancellationRequested);
+      } while (!syncChannelSuccess && !waitSyncCancellation.IsCancellationRequested);
 
-      if (waitSyncCanceletion.IsCancellationRequested && !syncChannelSuccess)
+      if (waitSyncCancellation.IsCancellationRequested && !syncChannelSuccess)
       {
         _logger.LogWarning($"WaitSyncChannels timeout");
       }
-    }, waitSyncCanceletion.Token);
+    }, waitSyncCancellation.Token);
   }
 
   /// <summary>
@@ -2102,7 +2098,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
   /// </summary>
   private Task WaitMaintenanceState(Server miverelServer, string device, ulong idCmd)
   {
-    var waitSyncCanceletion = new CancellationTokenSource(TimeSpan.FromMinutes(20));
+    var waitSyncCancellation = new CancellationTokenSource(TimeSpan.FromMinutes(20));
     return Task.Run(async () =>
     {
       var isCompleted = false;
@@ -2117,14 +2113,14 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
         await Task.Delay(TimeSpan.FromSeconds(1));
         // The timeout is tested only after a delay, so the last poll can finish up to one second
         // past the limit.
-        if (waitSyncCanceletion.IsCancellationRequested)
+        if (waitSyncCancellation.IsCancellationRequested)
         {
           _logger.LogWarning($"WaitMaintenanceState timeout");
           break;
         }
 
       }
-    }, waitSyncCanceletion.Token);
+    }, waitSyncCancellation.Token);
   }
 
   private IEnumerable<MiverelStorageNodeParam> OrderNodesByPriority(IEnumerable<MiverelStorageNodeParam> storageNodes) =>
@@ -2132,9 +2128,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
 
   private Target GetTarget(Server miverelServer, string targetId)
   {
-    var target = miverelServer.Targets.FirstOrDefault(target => target.id == targetId);
-
-    return target;
+    return miverelServer.Targets.FirstOrDefault(target => target.id == targetId);
   }
 
   private swapi.CacheMode ConvertCacheMode(CacheMode cacheMode)
@@ -2192,8 +2186,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
     try
     {
       // Keeps the first two backslash-separated parts, e.g. "C:\pool\dev.img" gives "C:\pool".
-      string diskName = string.Join(@"\", filepath.Split(@"\").Take(2));
-      return diskName;
+      return string.Join(@"\", filepath.Split(@"\").Take(2));
     }
     catch (Exception e)
     {

@@ -55,7 +55,7 @@ internal static class MiverelConvertHelper
             SerialId = d.serialId,
             OwnerStorageIp = ip,
             WaitAutosynch = 0,
-            SyncStatus = 1,
+            SyncStatus = (int)HaSyncStatus.Synchronized,
             HaNodeType = MiverelHaNodeType.Unknown,
             IsHaDevice = false,
             Storage = d.storage,
@@ -90,13 +90,13 @@ internal static class MiverelConvertHelper
             SyncTrafficShare = (int)d.syncTrafficShare,
             WaitAutosynch = (int)d.autosyncPriority,
             EstimatedTime = d.syncTimeEstim.ToString(),
-            HaNodeType = (MiverelHaNodeType)(int)d.nodeType,
+            HaNodeType = (MiverelHaNodeType)d.nodeType,
             IsHaDevice = true,
             Storage = d.storage,
             MaintenanceMode = d.maintenanceMode == HaMnModeStatus.On,
             SyncPriority = GetSyncPriority((int)d.syncTrafficShare, d.nodeType),
-            FailoverType = (MiverelFailoverType)(int)d.failoverType,
-            SyncJournalMode = (SyncJournalMode)(int)d.typeSyncStrategy,
+            FailoverType = (MiverelFailoverType)d.failoverType,
+            SyncJournalMode = (SyncJournalMode)d.typeSyncStrategy,
             SyncJournalDirPath = d.pathDirSyncJournal,
             Priority = (int)d.priority,
             SerialId = d.serialId,
@@ -105,7 +105,7 @@ internal static class MiverelConvertHelper
 
         // syncTimeEstim is already assigned unconditionally above, so this assignment leaves the
         // value unchanged.
-        if (device.SyncStatus == 2)
+        if (device.SyncStatus == (int)HaSyncStatus.InProgress)
             device.EstimatedTime = d.syncTimeEstim.ToString();
 
         return device;
@@ -343,7 +343,7 @@ internal static class MiverelConvertHelper
                             Name = alias,
                             FailoverType = device.FailoverType,
                             SyncPriority = device.SyncPriority,
-                            HaNodeType = (MiverelHaNodeType)(int)haPartner.type,
+                            HaNodeType = (MiverelHaNodeType)haPartner.type,
                             EstimatedTime = haPartner.syncTimeEstim.ToString(),
                             DeviceLUN = haPartner.target,
                             DeviceType = haPartner.storageType,
@@ -363,8 +363,7 @@ internal static class MiverelConvertHelper
                     // then holds shallow clones of the local target and of every other partner,
                     // with their Partners emptied, so the graph has no cycles and no partner lists
                     // itself.
-                    var addRange = result.Partners.Where(x => x.Name != partner.Name).Select(x => CloneWithEmptyPartners(x));
-                    partner.Partners.AddRange(addRange);
+                    partner.Partners.AddRange(result.Partners.Where(x => x.Name != partner.Name).Select(x => CloneWithEmptyPartners(x)));
                 }
 
                 //Exclude sessions opened by HA partners
@@ -374,7 +373,7 @@ internal static class MiverelConvertHelper
 
 
             }
-            else if (imgDevice != null && imgDevice.State == 1)
+            else if (imgDevice != null && imgDevice.State == (int)DeviceState.NonActive)
             {
                 var header = HeaderParser.Parse(device.Header,imgDevice.Name,logger);
 

@@ -25,9 +25,7 @@ namespace MiveRel.Service.Client.SYLERIX
 
         public MiveRelSYLERIXClient Create(IMiveRelClientSettings settings)
         {
-            MiveRelSYLERIXClient miveRelClientCGI = new MiveRelSYLERIXClient(settings);
-
-            return miveRelClientCGI;
+            return new MiveRelSYLERIXClient(settings);
         }
 
         IMiveRelServiceClient IMiveRelClientFactory.Create(IMiveRelClientSettings settings)
