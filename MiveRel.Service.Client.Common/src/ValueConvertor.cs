@@ -51,8 +51,7 @@ namespace MiveRel.Service.Client.Common
         public static ulong GbToBytes(long sizeInGb)
         {
             // Multiplies by 1024 three times, so 1 becomes 1073741824 bytes.
-            ulong result = (ulong)(sizeInGb * 1024 * 1024 * 1024);
-            return result;
+            return (ulong)(sizeInGb * 1024 * 1024 * 1024);
         }
 
         /// <summary>
@@ -63,14 +62,14 @@ namespace MiveRel.Service.Client.Common
         /// <returns>String with units like 3,06Gb</returns>
         public static string ConvertToCapacityWithUnitsAndReturnString(ulong inputBytes, int baseSize, DigitalInformationUnit units)
         {
-            List<string> units_to_work = units == DigitalInformationUnit.bits ? labelsInBits : labelsInBytes;
+            List<string> unitLabels = units == DigitalInformationUnit.bits ? labelsInBits : labelsInBytes;
             // The order is the largest power of the base that does not exceed the input. Zero maps
             // to order 0 so that Log never receives zero. Example: 3290000000 with base 1024 gives
             // order 3, labelled GB.
             int order = inputBytes != 0 ? (int)Math.Floor(Math.Log(inputBytes, baseSize)) : 0;
             // The number is formatted with the current culture and written with no space before
             // the label, for example 3.06GB or 3,06GB.
-            return ConvertToCapacity(inputBytes, baseSize) + units_to_work[order];
+            return ConvertToCapacity(inputBytes, baseSize) + unitLabels[order];
         }
 
 
@@ -82,13 +81,13 @@ namespace MiveRel.Service.Client.Common
         {
             double baseSize = 1024;
             int order = 0;
-            List<string> units_to_work = units == DigitalInformationUnit.bits ? labelsInBits : labelsInBytes;
+            List<string> unitLabels = units == DigitalInformationUnit.bits ? labelsInBits : labelsInBytes;
             if (inputBytes != 0)
             {
                 order = (int)Math.Floor(Math.Log(inputBytes, baseSize));
 
             }
-            return units_to_work[order];
+            return unitLabels[order];
 
         }
 
@@ -106,8 +105,7 @@ namespace MiveRel.Service.Client.Common
             if (inputBytes != 0)
             {
                 int order = (int)Math.Floor(Math.Log(inputBytes, baseSize));
-                double result = Math.Round(inputBytes / Math.Pow(baseSize, order), MAX_PRECISION);
-                return result;
+                return Math.Round(inputBytes / Math.Pow(baseSize, order), MAX_PRECISION);
             }
             return 0;
         }
@@ -125,8 +123,7 @@ namespace MiveRel.Service.Client.Common
             int MAX_PRECISION = 2;
             if (inputBytes != 0)
             {
-                double result = Math.Round(inputBytes / Math.Pow(baseSize, order), MAX_PRECISION);
-                return result;
+                return Math.Round(inputBytes / Math.Pow(baseSize, order), MAX_PRECISION);
             }
             return 0;
         }

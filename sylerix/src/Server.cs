@@ -152,9 +152,7 @@ namespace sylerix
                 var err = swapi.GetNetInterfaces(handle, out nativeArray);
                 ProcessError(err);
 
-                var array = nativeArray.GetArray<swapi.NetInterface>();
-
-                return array;
+                return nativeArray.GetArray<swapi.NetInterface>();
             }
         }
 
@@ -235,9 +233,7 @@ namespace sylerix
                 // For the Mgmt scope the entries are read as AclRule.
                 ProcessError(swapi.GetACLRecords(handle, swapi.AclScope.Mgmt, out nativeArray));
 
-                var array = nativeArray.GetArray<swapi.AclRule>();
-
-                return array;
+                return nativeArray.GetArray<swapi.AclRule>();
             }
         }
 
@@ -250,9 +246,7 @@ namespace sylerix
                 // type from the one used for Mgmt.
                 ProcessError(swapi.GetACLRecords(handle, swapi.AclScope.Iscsi, out nativeArray));
 
-                var array = nativeArray.GetArray<swapi.AclRuleIscsi>();
-
-                return array;
+                return nativeArray.GetArray<swapi.AclRuleIscsi>();
             }
         }
 
@@ -277,9 +271,7 @@ namespace sylerix
                 swapi.NativeArray nativeArray;
                 ProcessError(swapi.ListChap(handle, out nativeArray));
 
-                var array = nativeArray.GetArray<swapi.Chap>();
-
-                return array;
+                return nativeArray.GetArray<swapi.Chap>();
             }
         }
 
@@ -302,9 +294,7 @@ namespace sylerix
                 var err = swapi.GetDevices(handle, out nativeArray);
                 ProcessError(err);
 
-                var array = nativeArray.GetArray();
-
-                return array;
+                return nativeArray.GetArray();
             }
         }
 
@@ -316,9 +306,7 @@ namespace sylerix
                 var err = swapi.GetTargets(handle, out nativeArray);
                 ProcessError(err);
 
-                var array = nativeArray.GetArray<swapi.Target>();
-
-                return array;
+                return nativeArray.GetArray<swapi.Target>();
             }
         }
 
@@ -329,9 +317,7 @@ namespace sylerix
             var err = swapi.ListDir(handle, path, out nativeArray);
             ProcessError(err);
 
-            var array = nativeArray.GetArray<swapi.DirItem>();
-
-            return array;
+            return nativeArray.GetArray<swapi.DirItem>();
         }
 
         public void DeleteFile(string path)
@@ -378,9 +364,7 @@ namespace sylerix
             var err = swapi.GetTargetSessions(handle, target, out nativeArray);
             ProcessError(err);
 
-            var array = nativeArray.GetArray();
-
-            return array;
+            return nativeArray.GetArray();
         }
 
         public void AttachDevice(string target, string device)
@@ -529,9 +513,7 @@ namespace sylerix
             var err = swapi.GetHaPartners(handle, device, out arr);
             ProcessError(err);
 
-            var v = arr.GetArray<swapi.HaPartner>();
-
-            return v;
+            return arr.GetArray<swapi.HaPartner>();
         }
 
         public void SyncHaDevice(string device, swapi.HaSyncType type, string source)

@@ -15,13 +15,11 @@ namespace MiveRel.Service.Client.Common.Serialization
     {
         public static T FromJsonNew<T>(string jsonObjectToDeserialize)
         {
-            var result = JsonConvert.DeserializeObject<T>(jsonObjectToDeserialize);
-            return result;
+            return JsonConvert.DeserializeObject<T>(jsonObjectToDeserialize);
         }
         public static string ToJsonNew(object o)
         {
-            var result = JsonConvert.SerializeObject(o);
-            return result;
+            return JsonConvert.SerializeObject(o);
         }
         public static string ToJson<T>(T objectToSerialize)
         {
