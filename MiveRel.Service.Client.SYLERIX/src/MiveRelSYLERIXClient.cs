@@ -455,7 +455,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       item.HeartbeatInterfaces.AddRange(partner.hbChannels?.Select(x => new MiverelInterface
       {
         Ip = $"{x.ip.b1}.{x.ip.b2}.{x.ip.b3}.{x.ip.b4}",
-        Port = (int)x.port,
+        Port = x.port,
         Type = SyncInterfaceType.HEARTBEAT,
         IsDown = !x.valid,
         Target = partner.target
@@ -464,7 +464,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       item.SyncInterfaces.AddRange(partner.syncChannels?.Select(x => new MiverelInterface
       {
         Ip = $"{x.ip.b1}.{x.ip.b2}.{x.ip.b3}.{x.ip.b4}",
-        Port = (int)x.port,
+        Port = x.port,
         Type = SyncInterfaceType.SYNC,
         IsDown = !x.valid,
         Target = partner.target,
@@ -566,7 +566,7 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
         var activeSyncInterfaces = interfaces.Select(p => new ActiveSyncInterface
         {
           IpAddress = p.ip,
-          Port = (int)p.port,
+          Port = p.port,
           MacAddress = p.mac,
           SubnetMask = p.mask
         });

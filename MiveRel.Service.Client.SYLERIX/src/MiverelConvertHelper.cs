@@ -306,7 +306,7 @@ internal static class MiverelConvertHelper
                     var interfaces = haPartner.hbChannels.Select(x => new MiverelInterface
                     {
                         Ip = $"{x.ip.b1}.{x.ip.b2}.{x.ip.b3}.{x.ip.b4}",
-                        Port = (int)x.port,
+                        Port = x.port,
                         Type = SyncInterfaceType.HEARTBEAT,
                         IsDown = !x.valid,
                         Target = haPartner.target
@@ -314,7 +314,7 @@ internal static class MiverelConvertHelper
                     var syncInterfaces = haPartner.syncChannels.Select(x => new MiverelInterface
                     {
                         Ip = $"{x.ip.b1}.{x.ip.b2}.{x.ip.b3}.{x.ip.b4}",
-                        Port = (int)x.port,
+                        Port = x.port,
                         Type = SyncInterfaceType.SYNC,
                         IsDown = !x.valid,
                         Target = haPartner.target
