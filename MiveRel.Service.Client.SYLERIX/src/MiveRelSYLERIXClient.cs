@@ -152,22 +152,22 @@ public class MiveRelSYLERIXClient : IMiveRelServiceClient
       _logger.LogDebug("GetMiverelTargets running");
       var targets = GetMiverelTargets();
       _logger.LogDebug("GetMiverelTargets finished");
-	  // VTL targets list
-      var VtlTargets = targets.Where(t => t.Device is MiverelVtlDevice)
-                .ToList();
-	  // Plain targets list without VTL
-	  var Targets = targets.Where(t => t.Device is not MiverelVtlDevice	      && (t.Device!=null || 	!(VtlTargets.Any(v=> v.Alias == t.Alias))  ))
-         .ToList();
+      // VTL targets list
+      var vtlTargets = targets.Where(t => t.Device is MiverelVtlDevice)
+        .ToList();
+      // Plain targets list without VTL
+      var plainTargets = targets.Where(t => t.Device is not MiverelVtlDevice && (t.Device != null || !vtlTargets.Any(v => v.Alias == t.Alias)))
+        .ToList();
 
-      var searchResult = new MiverelStorageInfo()
-      {	
-		VtlTargets = VtlTargets,
-	   Targets = Targets	  
-      };	  
+      var storageInfo = new MiverelStorageInfo()
+      {
+        VtlTargets = vtlTargets,
+        Targets = plainTargets
+      };
 
-      LogResults(searchResult, startTime, nameof(GetStorageInfo));
+      LogResults(storageInfo, startTime, nameof(GetStorageInfo));
       _logger.LogDebug("Get storage info finished");
-      return searchResult;
+      return storageInfo;
     }
     catch (Exception ex)
     {
